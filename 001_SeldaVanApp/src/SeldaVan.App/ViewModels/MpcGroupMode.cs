@@ -1,0 +1,3 @@
+namespace SeldaVan.App.ViewModels;
+
+public enum MpcGroupMode { None, Creator, DPI, Tags }

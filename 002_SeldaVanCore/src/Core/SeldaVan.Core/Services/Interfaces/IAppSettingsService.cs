@@ -1,0 +1,9 @@
+using SeldaVan.Core.Models;
+
+namespace SeldaVan.Core.Services.Interfaces;
+
+public interface IAppSettingsService
+{
+    AppSettings Load();
+    void Save(AppSettings settings);
+}
