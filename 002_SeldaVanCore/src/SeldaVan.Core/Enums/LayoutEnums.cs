@@ -61,3 +61,11 @@ public enum LayoutStyle
     [Description("Custom")]
     Custom
 }
+
+public static class LayoutStyleExtensions
+{
+    /// <summary>Whether the layout is one of the Silhouette cutter layouts.</summary>
+    public static bool IsSilhouette(this LayoutStyle layout) => layout is LayoutStyle.Silhouette7
+        or LayoutStyle.Silhouette8 or LayoutStyle.Silhouette10 or LayoutStyle.SilhouetteA4_7
+        or LayoutStyle.SilhouetteA4_8 or LayoutStyle.SilhouetteE2E_8 or LayoutStyle.SilhouetteE2E_9;
+}

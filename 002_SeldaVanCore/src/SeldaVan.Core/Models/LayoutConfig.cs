@@ -40,6 +40,8 @@ public class LayoutConfig
     public double Gamma { get; set; } = 1.0;
     public int Blackpoint { get; set; } = 0;
     public int Whitepoint { get; set; } = 255;
+    /// <summary>Colour-grading .CUBE LUT applied after the adjustments, if loaded.</summary>
+    public Services.CubeLut? Lut { get; set; }
 
     // Back handling
     public BackFlipMode BackFlipMode { get; set; } = BackFlipMode.FlipHorizontal;

@@ -23,7 +23,7 @@ public static class CardCompositor
         // skips that border.
         double insetX = 0;
         double insetY = 0;
-        if (sourceTemplate.Style == FrameStyle.Traditional)
+        if (sourceTemplate.Style == FrameStyle.Standard)
         {
             insetX = 0.035;
             insetY = 0.025;

@@ -66,7 +66,7 @@ public class CardScannerService : ICardScannerService
 
     public List<PageBatch> CreatePageBatches(CardScanResult scan, LayoutConfig config, CardEntry? defaultBack = null)
     {
-        int cardsPerPage = config.GetGridDimensions().total;
+        int cardsPerPage = config.GetGridDimensions().PerPage;
         List<PageBatch> pages = new();
 
         // Expand to fronts + backs with parallel lists (preserves card order)

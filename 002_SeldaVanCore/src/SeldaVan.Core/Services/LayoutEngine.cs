@@ -67,7 +67,7 @@ public class LayoutEngine : ILayoutEngine
             startX = insetPx + (availW - gridW) / 2.0;
             startY = insetPx + (availH - gridH) / 2.0;
         }
-        else if (config.MarginMode == MarginMode.AutoCenter)
+        else if (config.MarginMode == MarginMode.Auto)
         {
             startX = (pageW - gridW) / 2.0;
             startY = (pageH - gridH) / 2.0;
@@ -104,7 +104,7 @@ public class LayoutEngine : ILayoutEngine
             slot.Height = cardH;
             slot.IsExcluded = config.ExcludedSlots.Contains(i + 1);
 
-            if (isBackPage && (config.BackFlipMode == BackFlipMode.FlipUpDown || config.BackFlipMode == BackFlipMode.FlipBoth))
+            if (isBackPage && (config.BackFlipMode == BackFlipMode.FlipVertical || config.BackFlipMode == BackFlipMode.FlipBoth))
                 slot.FlipCard180 = true;
 
             if (config.IsHorizontalLayout && slot.RotationDegrees == 0)
@@ -123,9 +123,9 @@ public class LayoutEngine : ILayoutEngine
 
         if (isBack)
         {
-            if (flipMode == BackFlipMode.FlipLeftRight || flipMode == BackFlipMode.FlipBoth)
+            if (flipMode == BackFlipMode.FlipHorizontal || flipMode == BackFlipMode.FlipBoth)
                 col = cols - 1 - col;
-            if (flipMode == BackFlipMode.FlipUpDown || flipMode == BackFlipMode.FlipBoth)
+            if (flipMode == BackFlipMode.FlipVertical || flipMode == BackFlipMode.FlipBoth)
                 row = rows - 1 - row;
         }
 
@@ -148,9 +148,9 @@ public class LayoutEngine : ILayoutEngine
 
         if (isBack)
         {
-            if (flipMode == BackFlipMode.FlipLeftRight || flipMode == BackFlipMode.FlipBoth)
+            if (flipMode == BackFlipMode.FlipHorizontal || flipMode == BackFlipMode.FlipBoth)
                 col = cols - 1 - col;
-            if (flipMode == BackFlipMode.FlipUpDown || flipMode == BackFlipMode.FlipBoth)
+            if (flipMode == BackFlipMode.FlipVertical || flipMode == BackFlipMode.FlipBoth)
                 row = 1 - row;
         }
 

@@ -60,7 +60,7 @@ public class PdfExportService : IPdfExportService
                     StatusMessage = $"Rendering page {currentPage} of {totalPages} (front {bi + 1} of {frontPageCount})..."
                 });
 
-                var frontSlots = _layout.CalculateSlots(config, isBack: false);
+                var frontSlots = _layout.CalculateSlots(config, isBackPage: false);
                 AssignCards(frontSlots, b.FrontCards);
                 ApplyRotations(frontSlots, b.Rotations);
                 frontPages.Add(_renderer.RenderSheetAsync(config, frontSlots, false, ct).GetAwaiter().GetResult());
@@ -79,7 +79,7 @@ public class PdfExportService : IPdfExportService
                             StatusMessage = $"Rendering page {currentPage} of {totalPages} (back {bi + 1})..."
                         });
 
-                        var backSlots = _layout.CalculateSlots(config, isBack: true);
+                        var backSlots = _layout.CalculateSlots(config, isBackPage: true);
                         AssignCards(backSlots, b.BackCards);
                         ApplyRotations(backSlots, b.Rotations);
                         backPages.Add(_renderer.RenderSheetAsync(config, backSlots, true, ct).GetAwaiter().GetResult());

@@ -429,7 +429,7 @@ public class SheetRenderer : ISheetRenderer
                     }
                 }
             }
-            else if (config.GuidesStyle == GuidesStyle.Simple)
+            else if (config.GuidesStyle == GuidesStyle.Corner)
             {
                 float arm = extend;
                 foreach (var slot in slots)

@@ -1,4 +1,3 @@
-using SeldaVan.Core.Models.Api;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

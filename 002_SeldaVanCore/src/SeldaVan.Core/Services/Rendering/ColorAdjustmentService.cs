@@ -20,6 +20,7 @@ public class ColorAdjustmentService : IColorAdjustmentService
             image.Mutate(ctx => ctx.Brightness((float)config.Gamma));  // ImageSharp has no gamma extension; approximate
         if (config.Blackpoint > 0 || config.Whitepoint < 255)
             ApplyLevels((Image<Rgba32>)image, config.Blackpoint, config.Whitepoint);
+        config.Lut?.Apply((Image<Rgba32>)image);
     }
 
     private static void ApplyLevels(Image<Rgba32> image, int black, int white)

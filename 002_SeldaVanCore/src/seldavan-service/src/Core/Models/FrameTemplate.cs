@@ -1,4 +1,3 @@
-using SeldaVan.Core.Rendering;
 
 namespace SeldaVan.Core.Models;
 

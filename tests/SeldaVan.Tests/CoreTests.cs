@@ -1,0 +1,160 @@
+using PdfSharp.Pdf.IO;
+using Xunit;
+using SeldaVan.Core.Enums;
+using SeldaVan.Core.Models;
+using SeldaVan.Core.Services;
+using SixLabors.ImageSharp;
+using SixLabors.ImageSharp.PixelFormats;
+
+namespace SeldaVan.Tests;
+
+public class CoreTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("seldavan-core-").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    internal static string WriteCard(string dir, string name, Rgba32 colour, int w = 63, int h = 88)
+    {
+        var path = Path.Combine(dir, name);
+        using var img = new Image<Rgba32>(w, h, colour);
+        img.SaveAsPng(path);
+        return path;
+    }
+
+    [Fact]
+    public void Scanner_PairsFrontsWithTheirBacks_AndKeepsSinglesApart()
+    {
+        foreach (var name in new[] { "Bolt.png", "Delver.png", "Delver [Back].png", "Fable.png", "Fable_back.png",
+                     "Thing.png", "Thing back.png" })
+            WriteCard(_dir, name, Color.Red);
+
+        var scan = new CardScannerService().ScanDirectory(_dir);
+
+        Assert.Equal(["Bolt"], scan.FrontCards.Select(c => c.DisplayName));
+        Assert.Equal(3, scan.PairedCards.Count);
+        Assert.All(scan.PairedCards, p => Assert.True(p.Back.IsBackSide));
+        Assert.Contains(scan.PairedCards, p => p.Front.DisplayName == "Delver" && p.Back.DisplayName == "Delver [Back]");
+        Assert.Equal(4, scan.TotalCards);
+    }
+
+    [Fact]
+    public void LayoutEngine_KeepsGridAndSilhouetteInsideThePage()
+    {
+        var engine = new LayoutEngine();
+        foreach (var layout in new[] { LayoutStyle.Vertical3x3, LayoutStyle.Silhouette8 })
+        {
+            var config = new LayoutConfig { Layout = layout, Dpi = 100, UseSilhouette = layout.IsSilhouette() };
+            var slots = engine.CalculateSlots(config, false);
+            Assert.Equal(config.GetGridDimensions().PerPage, slots.Count);
+            Assert.All(slots, s =>
+            {
+                Assert.InRange(s.X, 0, config.EffectivePageWidthPx - s.Width);
+                Assert.InRange(s.Y, 0, config.EffectivePageHeightPx - s.Height);
+            });
+        }
+    }
+
+    [Fact]
+    public void LayoutEngine_MirrorsTheBackPagePerFlipMode()
+    {
+        var engine = new LayoutEngine();
+        var config = new LayoutConfig { Layout = LayoutStyle.Vertical3x2, Dpi = 100 };
+        var front = engine.CalculateSlots(config, false);
+
+        config.BackFlipMode = BackFlipMode.FlipHorizontal;
+        var back = engine.CalculateSlots(config, true);
+        Assert.Equal(front.Max(s => s.X), back[0].X, 3);   // columns mirrored
+        Assert.Equal(front[0].Y, back[0].Y, 3);
+
+        config.BackFlipMode = BackFlipMode.FlipVertical;
+        back = engine.CalculateSlots(config, true);
+        Assert.Equal(front[0].X, back[0].X, 3);
+        Assert.Equal(front.Max(s => s.Y), back[0].Y, 3);   // rows mirrored
+        Assert.All(back, s => Assert.True(s.FlipCard180));
+
+        config.BackFlipMode = BackFlipMode.None;
+        back = engine.CalculateSlots(config, true);
+        Assert.Equal(front.Select(s => (s.X, s.Y)), back.Select(s => (s.X, s.Y)));
+    }
+
+    [Fact]
+    public async Task SheetRenderer_DrawsTheCardAndItsGuideLines()
+    {
+        var config = new LayoutConfig { Dpi = 100, GuidesStyle = GuidesStyle.Extended, ShowPageInfo = false, CornerRadiusMM = 0 };
+        var slots = new LayoutEngine().CalculateSlots(config, false);
+        slots[4].Card = new CardEntry { Path = WriteCard(_dir, "green.png", new Rgba32(0, 200, 0)) };
+
+        var png = await new SheetRenderer(new ColorAdjustmentService()).RenderSheetAsync(config, slots, false);
+        using var sheet = Image.Load<Rgba32>(png);
+
+        Assert.Equal(config.PageWidthPx, sheet.Width);
+        var centre = sheet[(int)(slots[4].X + slots[4].Width / 2), (int)(slots[4].Y + slots[4].Height / 2)];
+        Assert.True(centre.G > 150 && centre.R < 60, $"card centre is {centre}");
+        Assert.Equal(new Rgba32(255, 255, 255), sheet[(int)(slots[0].X + slots[0].Width / 2), (int)(slots[0].Y + slots[0].Height / 2)]);
+        // An extended guide runs on from the left edge of the first column into the margin above the grid
+        int gx = (int)Math.Round(slots[0].X), gy = (int)slots[0].Y - 5;
+        Assert.Contains(Enumerable.Range(gx - 1, 3), x => sheet[x, gy].R < 128);
+        Assert.Equal(new Rgba32(255, 255, 255), sheet[gx + 20, gy]);
+    }
+
+    [Theory]
+    [InlineData(ExportMode.CombinedPdf, 4, 0)]
+    [InlineData(ExportMode.SeparateFrontBack, 2, 2)]
+    [InlineData(ExportMode.FrontsOnly, 2, 0)]
+    public async Task PdfExport_WritesFrontAndBackPagesPerMode(ExportMode mode, int firstPdfPages, int backPdfPages)
+    {
+        var config = new LayoutConfig { Dpi = 50, ExportMode = mode };
+        var front = new CardEntry { Path = WriteCard(_dir, "f.png", Color.Blue) };
+        var back = new CardEntry { Path = WriteCard(_dir, "b.png", Color.Orange) };
+        var scan = new CardScanResult();
+        scan.FrontCards.Add(new CardEntry { Path = front.Path, Quantity = 10, CustomBack = back });
+        var batches = new CardScannerService().CreatePageBatches(scan, config);
+        Assert.Equal(2, batches.Count);
+
+        var outDir = Path.Combine(_dir, "out");
+        var layout = new LayoutEngine();
+        var main = await new PdfExportService(layout, new SheetRenderer(new ColorAdjustmentService())).ExportAsync(batches, config, outDir);
+
+        Assert.Equal(firstPdfPages, PdfReader.Open(main, PdfDocumentOpenMode.Import).PageCount);
+        var backPdf = Directory.GetFiles(outDir, "*_Back.pdf").SingleOrDefault();
+        Assert.Equal(backPdfPages, backPdf == null ? 0 : PdfReader.Open(backPdf, PdfDocumentOpenMode.Import).PageCount);
+    }
+
+    [Fact]
+    public async Task PdfExport_PngPagesWritesOneImagePerPageSide()
+    {
+        var config = new LayoutConfig { Dpi = 50, ExportMode = ExportMode.PngPages };
+        var scan = new CardScanResult();
+        scan.PairedCards.Add(new DoubleSidedCard
+        {
+            Front = new CardEntry { Path = WriteCard(_dir, "x.png", Color.Blue) },
+            Back = new CardEntry { Path = WriteCard(_dir, "x [Back].png", Color.Orange) }
+        });
+        var outDir = Path.Combine(_dir, "png");
+        await new PdfExportService(new LayoutEngine(), new SheetRenderer(new ColorAdjustmentService()))
+            .ExportAsync(new CardScannerService().CreatePageBatches(scan, config), config, outDir);
+
+        Assert.Single(Directory.GetFiles(outDir, "*_Front_001.png"));
+        Assert.Single(Directory.GetFiles(outDir, "*_Back_001.png"));
+    }
+
+    [Fact]
+    public void TemplateService_SavesListsAndDeletes_KeepingTheBuiltIns()
+    {
+        var service = new TemplateService();
+        var builtIns = LayoutTemplate.GetDefaults().Count;
+        var name = "Test " + Guid.NewGuid();
+
+        service.SaveTemplate(new LayoutTemplate { Name = name, Dpi = 300 });
+        service.SaveTemplate(new LayoutTemplate { Name = name, Dpi = 1200 });
+        var saved = Assert.Single(service.GetAllTemplates(), t => t.Name == name);
+        Assert.Equal(1200, saved.Dpi);
+        Assert.False(saved.IsBuiltIn);
+
+        service.DeleteTemplate(name);
+        service.DeleteTemplate(LayoutTemplate.GetDefaults()[0].Name);
+        Assert.DoesNotContain(service.GetAllTemplates(), t => t.Name == name);
+        Assert.Equal(builtIns, service.GetAllTemplates().Count(t => t.IsBuiltIn));
+    }
+}
