@@ -158,6 +158,11 @@ internal sealed class PolygonFillProcessor : IImageProcessor
             for (int i = 0; i < cover.Length; i++)
             {
                 float c = Math.Min(cover[i], 1f);
+                if (c >= 0.999f && src.W >= 1f)
+                {
+                    row[left + i].FromVector4(src);
+                    continue;
+                }
                 float sa = src.W * c;
                 if (sa <= 0) continue;
                 Vector4 dst = row[left + i].ToVector4();

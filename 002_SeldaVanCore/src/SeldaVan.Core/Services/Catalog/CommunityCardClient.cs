@@ -149,6 +149,14 @@ public class CardDbImage
     public string UploadedAt { get; set; } = "";
     [JsonPropertyName("file_size")]
     public long FileSize { get; set; }
+    [JsonPropertyName("card_name_local")]
+    public string? CardNameLocal { get; set; }
+    [JsonPropertyName("artist")]
+    public string? Artist { get; set; }
+    [JsonPropertyName("label")]
+    public string? Label { get; set; }
+    [JsonPropertyName("has_bleed")]
+    public bool HasBleed { get; set; }
 }
 
 public class CardDbImageCounts
