@@ -9,6 +9,7 @@ using System.Threading.Tasks;
 using Avalonia.Media.Imaging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using SeldaVan.App.Models;
 using SeldaVan.Core.Services;
 
 namespace SeldaVan.App.ViewModels;
@@ -302,11 +303,11 @@ public partial class AlternateArtViewModel : ObservableObject
                         SetName = cardResult.SetCode ?? "",
                         ThumbnailUrl = thumbUrl,
                         FullImageUrl = "",
-                        SubmittedBy = img.Uploader,
-                        Label = img.Label ?? img.ArtStyle,
-                        ArtStyle = img.ArtStyle,
+                        SubmittedBy = img.UploadedBy,
+                        Label = img.Label ?? img.Style,
+                        ArtStyle = img.Style,
                         HasBleed = img.HasBleed,
-                        CommunityImageId = img.Id,
+                        CommunityImageId = img.ImageId,
                     });
                 }
             }

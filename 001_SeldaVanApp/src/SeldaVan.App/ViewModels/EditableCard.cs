@@ -1,6 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using SeldaVan.Core.Models;
-using SeldaVan.Core.Services.BleedGenerator;
+using static SeldaVan.Core.Services.BleedGenerator;
 
 namespace SeldaVan.App.ViewModels;
 

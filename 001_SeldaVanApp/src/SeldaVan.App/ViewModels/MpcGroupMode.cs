@@ -1,3 +1,0 @@
-namespace SeldaVan.App.ViewModels;
-
-public enum MpcGroupMode { None, Creator, DPI, Tags }
