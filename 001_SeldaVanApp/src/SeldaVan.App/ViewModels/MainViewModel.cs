@@ -2090,14 +2090,17 @@ public partial class MainViewModel : ObservableObject
         BusyMessage = $"AI Style Change\n{displayAs} → {styleName}";
         Dbg($"  Set BusyMessage, calling ChangeStyleAsync...");
 
+        var completed = false; // late progress reports must not bring the busy overlay back
         try
         {
             var progress = new Progress<string>(msg => {
+                if (completed) return;
                 BusyMessage = $"AI Style Change\n{msg}";
                 Dbg($"  Progress callback: {msg}");
             });
 
             var result = await _styleService.ChangeStyleAsync(card.Path, autoName, targetStyle, progress);
+            completed = true;
 
             Dbg($"  result.Success={result.Success} Error={result.Error}");
             if (!result.Success)

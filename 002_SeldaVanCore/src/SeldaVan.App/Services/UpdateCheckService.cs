@@ -61,7 +61,7 @@ public class UpdateCheckService
     {
         try
         {
-            var asm = System.Reflection.Assembly.GetEntryAssembly() ?? System.Reflection.Assembly.GetExecutingAssembly();
+            var asm = typeof(UpdateCheckService).Assembly;
             return asm.GetName().Version ?? new Version(1, 0, 0);
         }
         catch
