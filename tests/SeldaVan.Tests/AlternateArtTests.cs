@@ -55,13 +55,23 @@ public class AlternateArtTests
             Assert.All(art.MpcGroupedCards, g => Assert.Equal(g.Cards.Count, g.Count));
             Assert.True(await TestSetup.WaitUntil(() => labels.All(l => ShownTexts(window).Contains(l))), $"{mode} groups not shown");
         }
+        // Choosing a card in one group, then in another: the last one is chosen and its details show.
+        Click(window, "Creator");
+        Click(window, Tile(window, art.MpcGroupedCards[0].Cards[0]));
+        var hath = art.MpcGroupedCards[1].Cards[0];
+        Click(window, Tile(window, hath));
+        Assert.Same(hath, art.SelectedItem);
+        Assert.True(await TestSetup.WaitUntil(() => ShownTexts(window).Contains("Submitted by Hathwellcrisping")), "MPC details not shown");
         Click(window, "None");
         Assert.False(art.IsMpcGrouped);
         Assert.Empty(art.MpcGroupedCards);
 
-        // Choose the French community image (no bleed) and confirm: it is downloaded, the window closes.
+        // On the Community tab, after that MPC choice, choose the French image (no bleed) and confirm:
+        // it is downloaded, the window closes.
         art.SelectedTabIndex = 1;
-        art.SelectedItem = foudre;
+        Assert.True(await TestSetup.WaitUntil(() => window.GetVisualDescendants().OfType<ListBoxItem>().Any(i => i.DataContext == foudre)));
+        Click(window, Tile(window, foudre));
+        Assert.Same(foudre, art.SelectedItem);
         Assert.True(await TestSetup.WaitUntil(() => ShownTexts(window).Contains("Sans bordure (FR)")), "details not shown");
         Click(window, "Use This Art");
         Assert.True(await TestSetup.WaitUntil(() => browse.IsCompleted, 60), "browse did not finish");
@@ -156,6 +166,9 @@ public class AlternateArtTests
         return found!;
     }
 
+    private static ListBoxItem Tile(Window window, object item) =>
+        window.GetVisualDescendants().OfType<ListBoxItem>().First(i => i.DataContext == item && i.IsEffectivelyVisible);
+
     private static HashSet<string?> ShownTexts(Window window) =>
         window.GetVisualDescendants().OfType<TextBlock>().Where(t => t.IsEffectivelyVisible).Select(t => t.Text).ToHashSet();
 
@@ -163,9 +176,13 @@ public class AlternateArtTests
     private static void Click(Window window, string text)
     {
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();
-        var button = window.GetVisualDescendants().OfType<Button>()
-            .First(b => b.IsEffectivelyVisible && b.Content is string s && s.Contains(text));
-        var at = button.TranslatePoint(new Point(button.Bounds.Width / 2, button.Bounds.Height / 2), window)!.Value;
+        Click(window, window.GetVisualDescendants().OfType<Button>()
+            .First(b => b.IsEffectivelyVisible && b.Content is string s && s.Contains(text)));
+    }
+
+    private static void Click(Window window, Control control)
+    {
+        var at = control.TranslatePoint(new Point(control.Bounds.Width / 2, control.Bounds.Height / 2), window)!.Value;
         window.MouseDown(at, MouseButton.Left);
         window.MouseUp(at, MouseButton.Left);
         Avalonia.Threading.Dispatcher.UIThread.RunJobs();

@@ -45,6 +45,7 @@ public partial class AlternateArtWindow : Window
         Resources["ArtGroupTemplate"] = new FuncDataTemplate<object>((_, _) => BuildArtGroup());
         Resources["DetailTagsPanel"] = new FuncTemplate<Panel?>(BuildDetailTagsPanel);
         Resources["DetailTagTemplate"] = new FuncDataTemplate<object>((_, _) => BuildDetailTagChip());
+        Resources["KeepChosenItem"] = ChosenItemConverter.Instance;
         InitializeComponent();
     }
 
@@ -516,13 +517,24 @@ public partial class AlternateArtWindow : Window
             RelativeSource = new RelativeSource(RelativeSourceMode.FindAncestor)
             {
                 AncestorType = typeof(Window)
-            }
+            },
+            Converter = ChosenItemConverter.Instance
         });
         ScrollViewer.SetHorizontalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
         ScrollViewer.SetVerticalScrollBarVisibility(list, ScrollBarVisibility.Disabled);
         expander.Content = list;
 
         return root;
+    }
+
+    // All the lists (each tab's, each group's) share the window's chosen item: a list that does not hold it
+    // clears its own selection, and that "nothing" must not be sent back over the item chosen in another list.
+    private sealed class ChosenItemConverter : IValueConverter
+    {
+        public static readonly ChosenItemConverter Instance = new();
+        public object? Convert(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) => value;
+        public object? ConvertBack(object? value, Type targetType, object? parameter, System.Globalization.CultureInfo culture) =>
+            value ?? BindingOperations.DoNothing;
     }
 
     private static Panel BuildArtItemsPanel()
