@@ -1185,6 +1185,7 @@ public partial class MainViewModel : ObservableObject
                     });
                 }
             }
+            OnCardSearchFilterChanged(CardSearchFilter);
         }
         catch { }
     }
@@ -1267,6 +1268,7 @@ public partial class MainViewModel : ObservableObject
                     });
                 }
             }
+            OnCardSearchFilterChanged(CardSearchFilter);
         }
         catch (Exception ex)
         {

@@ -1209,6 +1209,15 @@ public partial class MainWindow : Window
         var panel = new Panel();
         slotOverlay.Child = panel;
 
+        // Veil over a card the search does not match (the card itself is drawn in the preview image)
+        var dimVeil = new Border
+        {
+            Background = new ImmutableSolidColorBrush(0xFF3A3F4B),
+            IsHitTestVisible = false
+        };
+        dimVeil.Bind(Visual.IsVisibleProperty, new Binding("IsDimmed"));
+        panel.Children.Add(dimVeil);
+
         // Selection highlight
         var selectionBorder = new Border
         {
