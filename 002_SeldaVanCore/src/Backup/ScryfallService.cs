@@ -147,6 +147,7 @@ public class ScryfallService : IScryfallService
                         var cardName = NormalizeKey(card.Name);
                         var cardFront = NormalizeKey(FrontPart(card.Name));
                         cardMap[cardName] = card;
+                        cardMap[$"{card.Set}/{card.CollectorNumber}"] = card;
                         if (!cardMap.ContainsKey(cardFront))
                             cardMap[cardFront] = card;
                     }
@@ -155,7 +156,8 @@ public class ScryfallService : IScryfallService
                     {
                         var key    = NormalizeKey(entry.Name);
                         var keyFront = NormalizeKey(FrontPart(entry.Name));
-                        if (cardMap.TryGetValue(key, out var card) ||
+                        if ((entry.Set != null && cardMap.TryGetValue($"{entry.Set}/{entry.Number}", out var card)) ||
+                            cardMap.TryGetValue(key, out card) ||
                             cardMap.TryGetValue(keyFront, out card))
                         {
                             card.Quantity = entry.Quantity;

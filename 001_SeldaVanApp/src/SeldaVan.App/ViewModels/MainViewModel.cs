@@ -619,6 +619,7 @@ public partial class MainViewModel : ObservableObject
             // Download images — done before scan so scan sees all cards
             var dlBleed = SelectedPreset?.RecommendedBleedMM ?? 3.0;
             if (dlBleed <= 0) dlBleed = 3.0;
+            var filesBefore = Directory.Exists(downloadDir) ? Directory.GetFiles(downloadDir).ToHashSet() : new HashSet<string>();
             await _scryfall.DownloadCardsAsync(cards, downloadDir, downloadBacks: true, progress: progress, ct: ct,
                 cornerRadiusMM: CornerRadiusMM, bleedMM: dlBleed, startFileIndex: existingCount);
             AppliedBleedMM = dlBleed;
@@ -641,7 +642,7 @@ public partial class MainViewModel : ObservableObject
                 // Count existing copies per card name to avoid duplicates
                 var existingCounts = EditableCards
                     .Where(c => c.IsReal)
-                    .GroupBy(c => c.DisplayName, StringComparer.OrdinalIgnoreCase)
+                    .GroupBy(c => ParseCardName(c.Path), StringComparer.OrdinalIgnoreCase)
                     .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
 
                 // Run a full scan identical to "Load Folder" so pairing logic is unified
@@ -659,16 +660,17 @@ public partial class MainViewModel : ObservableObject
                 // Append singles from the new scan, skipping copies already loaded.
                 foreach (var card in newScan.FrontCards)
                 {
+                    if (filesBefore.Contains(card.Path)) continue;
                     var cardName = ParseCardName(card.Path);
                     var qty = card.Quantity;
                     var existing = existingCounts.GetValueOrDefault(cardName, 0);
                     var toAdd = Math.Max(0, qty - existing);
+                    existingCounts[cardName] = Math.Max(0, existing - qty);
                     if (toAdd == 0)
                     {
                         skipped += qty;
                         continue;
                     }
-                    existingCounts[cardName] = existing + toAdd;
 
                     var thumb = await GenerateThumbnailAsync(card.Path);
                     card.CropBleedMM = dlBleed;
@@ -691,16 +693,17 @@ public partial class MainViewModel : ObservableObject
                 // Append paired (double-sided) cards from the new scan
                 foreach (var pair in newScan.PairedCards)
                 {
+                    if (filesBefore.Contains(pair.Front.Path)) continue;
                     var cardName = ParseCardName(pair.Front.Path);
                     var qty = pair.Front.Quantity;
                     var existing = existingCounts.GetValueOrDefault(cardName, 0);
                     var toAdd = Math.Max(0, qty - existing);
+                    existingCounts[cardName] = Math.Max(0, existing - qty);
                     if (toAdd == 0)
                     {
                         skipped += qty;
                         continue;
                     }
-                    existingCounts[cardName] = existing + toAdd;
 
                     var thumb = await GenerateThumbnailAsync(pair.Front.Path);
                     pair.Front.CropBleedMM = dlBleed;
@@ -1333,7 +1336,7 @@ public partial class MainViewModel : ObservableObject
 
             var existingCounts = EditableCards
                 .Where(c => c.IsReal)
-                .GroupBy(c => c.DisplayName, StringComparer.OrdinalIgnoreCase)
+                .GroupBy(c => ParseCardName(c.Path), StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(g => g.Key, g => g.Count(), StringComparer.OrdinalIgnoreCase);
 
             while (EditableCards.Count > 0 && EditableCards[^1].IsPlaceholder)
