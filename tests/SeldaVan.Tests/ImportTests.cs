@@ -1,5 +1,10 @@
+using Avalonia.Platform.Storage;
+using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Input;
+using Avalonia.Input.Raw;
 using SeldaVan.App.ViewModels;
+using SeldaVan.App.Views;
 using SeldaVan.Core.Services;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -36,7 +41,7 @@ public class ImportTests : IDisposable
     }
 
     [AvaloniaFact]
-    public async Task LoadFolder_PairsBacks_PadsThePage_AndASecondFolderAddsOnlyNewCards()
+    public async Task LoadFolder_PairsBacks_PadsThePage_AndADroppedFolderAddsOnlyNewCards()
     {
         var dir = Folder("a", "Bolt.png", "Snake.png", "Delver.png", "Delver [Back].png");
         File.WriteAllText(Path.Combine(dir, "_metadata.json"),
@@ -55,9 +60,15 @@ public class ImportTests : IDisposable
         Assert.True(await TestSetup.WaitUntil(() => vm.PreviewData is { Length: > 0 }));
         Assert.True(vm.HasCards);
 
-        vm.CardFolderPath = Folder("b", "Bolt.png", "Ring.png");
-        await vm.LoadCardsFromFolderCommand.ExecuteAsync(null);
-        Assert.Equal(4, Real(vm));
+        // A second folder dropped on the window adds only the cards not there yet
+        var window = new MainWindow { DataContext = vm };
+        window.Show();
+        var data = new DataObject();
+        data.Set(DataFormats.Files, new[] { await window.StorageProvider.TryGetFolderFromPathAsync(Folder("b", "Bolt.png", "Ring.png")) });
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+            window.DragDrop(new Avalonia.Point(20, 20), step, data, DragDropEffects.Copy);
+        Assert.True(await TestSetup.WaitUntil(() => Real(vm) == 4));
+        window.Close();
         Assert.Equal(new[] { "Bolt", "Delver", "Ring", "Snake" }, vm.EditableCards.Where(c => c.IsReal).Select(c => c.DisplayName).Order());
     }
 
@@ -133,10 +144,12 @@ public class ImportTests : IDisposable
         await ImportAsync(vm, "https://www.moxfield.com/decks/AbC123");
         Assert.StartsWith("Moxfield blocks automated access", vm.ImportStatus);
 
-        vm.DecklistText = "4 Lightning Bolt\n4 Counterspell";
+        vm.DecklistText = "20 Forest\n4 Counterspell";
         var run = vm.ImportDecklistCommand.ExecuteAsync(null);
+        Assert.True(await TestSetup.WaitUntil(() => vm.ProgressPercent > 5), vm.ImportStatus);
         vm.ImportDecklistCancelCommand.Execute(null);
         await run;
+        await TestSetup.WaitUntil(() => false, 1);
         Assert.Equal("Import cancelled.", vm.ImportStatus);
         Assert.False(vm.IsImporting);
         Assert.False(vm.HasCards);

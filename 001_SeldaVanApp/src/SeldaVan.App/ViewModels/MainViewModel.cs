@@ -612,6 +612,7 @@ public partial class MainViewModel : ObservableObject
 
             var progress = new Progress<BatchProgress>(p =>
             {
+                if (!IsImporting) return; // a report queued before a cancel or error must not hide its message
                 ProgressPercent = p.Percent;
                 ImportStatus = p.StatusMessage;
             });
