@@ -144,6 +144,7 @@ public class ImportTests : IDisposable
         await ImportAsync(vm, "https://www.moxfield.com/decks/AbC123");
         Assert.StartsWith("Moxfield blocks automated access", vm.ImportStatus);
 
+        await ImportAsync(vm, "1 Sol Ring"); // the cancelled download then goes to this import's folder
         vm.DecklistText = "20 Forest\n4 Counterspell";
         var run = vm.ImportDecklistCommand.ExecuteAsync(null);
         Assert.True(await TestSetup.WaitUntil(() => vm.ProgressPercent > 5), vm.ImportStatus);
@@ -152,7 +153,7 @@ public class ImportTests : IDisposable
         await TestSetup.WaitUntil(() => false, 1);
         Assert.Equal("Import cancelled.", vm.ImportStatus);
         Assert.False(vm.IsImporting);
-        Assert.False(vm.HasCards);
+        Assert.Equal(1, Real(vm));
     }
 
     [AvaloniaFact]
