@@ -1,6 +1,7 @@
 using Avalonia.Headless.XUnit;
 using PdfSharp.Pdf.IO;
 using SeldaVan.App.ViewModels;
+using SeldaVan.App.Views;
 using SeldaVan.Core.Enums;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -90,6 +91,8 @@ public class LayoutExportTests : IDisposable
     public void Template_SavedAppliedAfterAChangeThenDeleted()
     {
         var vm = TestSetup.BuildViewModel();
+        var window = new MainWindow { DataContext = vm };   // its layout box is bound while templates apply
+        window.Show();
         var name = "Layout test " + Guid.NewGuid();
         vm.Layout = LayoutStyle.Vertical3x2;
         vm.Dpi = 300;
@@ -110,6 +113,7 @@ public class LayoutExportTests : IDisposable
         vm.DeleteTemplateCommand.Execute(null);
         Assert.DoesNotContain(vm.Templates, t => t.Name == name);
         Assert.DoesNotContain(TestSetup.BuildViewModel().Templates, t => t.Name == name);
+        window.Close();
     }
 
     [AvaloniaFact]

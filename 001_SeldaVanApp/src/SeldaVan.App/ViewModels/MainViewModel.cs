@@ -221,9 +221,10 @@ public partial class MainViewModel : ObservableObject
 
     public ObservableCollection<CardSizePreset> Presets { get; }
 
-    public LayoutStyle[] LayoutOptions => IsSilhouetteLayout
-        ? _allLayouts.Where(l => l.IsSilhouette()).ToArray()
-        : _allLayouts.Where(l => !l.IsSilhouette()).ToArray();
+    public LayoutStyle[] LayoutOptions => IsSilhouetteLayout ? _silhouetteLayoutOptions : _standardLayoutOptions;
+    // The same array each time: a new one makes the layout box reselect its old item and write it back
+    private static readonly LayoutStyle[] _silhouetteLayoutOptions = Enum.GetValues<LayoutStyle>().Where(l => l.IsSilhouette()).ToArray();
+    private static readonly LayoutStyle[] _standardLayoutOptions = Enum.GetValues<LayoutStyle>().Where(l => !l.IsSilhouette()).ToArray();
     public PaperSize[] PaperSizeOptions => Enum.GetValues<PaperSize>();
     public bool IsSilhouetteLayout => Layout.IsSilhouette();
     public BackFlipMode[] FlipModeOptions => Enum.GetValues<BackFlipMode>();
