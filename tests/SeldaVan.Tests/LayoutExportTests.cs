@@ -72,6 +72,9 @@ public class LayoutExportTests : IDisposable
         vm.NextPageCommand.Execute(null);
         Assert.True(await TestSetup.WaitUntil(() => vm.PreviewData != first));
         Assert.Equal("Page 2 of 3", vm.PreviewPageLabel);
+        var second = vm.PreviewData;
+        vm.InputBleedMM = 2;   // the cards' own bleed, cropped away in the preview
+        Assert.True(await TestSetup.WaitUntil(() => vm.PreviewData != second, 5), "input bleed did not re-render");
 
         // Silhouette mode: landscape Letter, no gap and no crop bleed, and they stay at zero
         vm.SetSilhouetteModeCommand.Execute(null);

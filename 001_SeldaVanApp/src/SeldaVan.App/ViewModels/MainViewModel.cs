@@ -454,6 +454,7 @@ public partial class MainViewModel : ObservableObject
 
     partial void OnCardWidthMMChanged(double value) => DebouncedRefresh();
     partial void OnCardHeightMMChanged(double value) => DebouncedRefresh();
+    partial void OnInputBleedMMChanged(double value) => DebouncedRefresh();
 
     partial void OnCardGapMMChanged(double value)
     {
