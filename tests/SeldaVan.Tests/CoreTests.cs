@@ -81,7 +81,7 @@ public class CoreTests : IDisposable
     [Fact]
     public async Task SheetRenderer_DrawsTheCardAndItsGuideLines()
     {
-        var config = new LayoutConfig { Dpi = 100, GuidesStyle = GuidesStyle.Extended, ShowPageInfo = false, CornerRadiusMM = 0 };
+        var config = new LayoutConfig { Dpi = 100, GuidesStyle = GuidesStyle.Extended, ShowPageInfo = true, CornerRadiusMM = 0 };
         var slots = new LayoutEngine().CalculateSlots(config, false);
         slots[4].Card = new CardEntry { Path = WriteCard(_dir, "green.png", new Rgba32(0, 200, 0)) };
 
@@ -96,6 +96,8 @@ public class CoreTests : IDisposable
         int gx = (int)Math.Round(slots[0].X), gy = (int)slots[0].Y - 5;
         Assert.Contains(Enumerable.Range(gx - 1, 3), x => sheet[x, gy].R < 128);
         Assert.Equal(new Rgba32(255, 255, 255), sheet[gx + 20, gy]);
+        // The page info line is written in the bottom margin
+        Assert.Contains(Enumerable.Range(16, 300), x => Enumerable.Range(sheet.Height - 16, 10).Any(y => sheet[x, y].R < 200));
     }
 
     [Theory]

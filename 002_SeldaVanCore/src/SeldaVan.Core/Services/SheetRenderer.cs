@@ -501,6 +501,14 @@ public class SheetRenderer : ISheetRenderer
 
     private void DrawPageInfo(Image<Rgba32> sheet, LayoutConfig config, bool isBack)
     {
+        // One small grey line in the bottom margin; skipped where the machine has no font
+        var family = SixLabors.Fonts.SystemFonts.Families.FirstOrDefault();
+        if (family == default) return;
+        float mm = config.Dpi / 25.4f;
+        var text = $"SeldaVan · {(isBack ? "Back" : "Front")} · {config.Layout} · {config.PaperSize} · {config.Dpi} DPI · " +
+                   $"card {config.CardWidthMM:0.#}×{config.CardHeightMM:0.#} mm {config.ManualNote}";
+        var options = new RichTextOptions(family.CreateFont(2.2f * mm)) { Origin = new PointF(4 * mm, sheet.Height - 4 * mm) };
+        sheet.Mutate(ctx => ctx.DrawText(options, text.TrimEnd(), Color.Gray));
     }
 
     private static Color ColorFromHex(string hex)
