@@ -42,11 +42,12 @@ public class CoreTests : IDisposable
     public void LayoutEngine_KeepsGridAndSilhouetteInsideThePage()
     {
         var engine = new LayoutEngine();
-        foreach (var layout in new[] { LayoutStyle.Vertical3x3, LayoutStyle.Silhouette8 })
+        foreach (var (layout, perPage, paperW, paperH) in new[] { (LayoutStyle.Vertical3x3, 9, 215.9, 279.4),
+                     (LayoutStyle.Silhouette8, 8, 215.9, 279.4), (LayoutStyle.SilhouetteA4_8, 8, 210, 297) })
         {
-            var config = new LayoutConfig { Layout = layout, Dpi = 100, UseSilhouette = layout.IsSilhouette() };
+            var config = new LayoutConfig { Layout = layout, Dpi = 100, UseSilhouette = layout.IsSilhouette(), PageWidthMM = paperW, PageHeightMM = paperH };
             var slots = engine.CalculateSlots(config, false);
-            Assert.Equal(config.GetGridDimensions().PerPage, slots.Count);
+            Assert.Equal(perPage, slots.Count);
             Assert.All(slots, s =>
             {
                 Assert.InRange(s.X, 0, config.EffectivePageWidthPx - s.Width);

@@ -66,7 +66,8 @@ public class LayoutConfig
     /// Whether the page is landscape (width &gt; height). Layouts that use landscape
     /// pages themselves flip the paper dimensions accordingly.
     /// </summary>
-    public bool IsLandscapePage => Layout is LayoutStyle.Silhouette7 or LayoutStyle.Silhouette8;
+    public bool IsLandscapePage => Layout is LayoutStyle.Silhouette7 or LayoutStyle.Silhouette8
+        or LayoutStyle.SilhouetteA4_7 or LayoutStyle.SilhouetteA4_8 or LayoutStyle.SilhouetteE2E_8;
 
     /// <summary>Effective page width in mm, accounting for landscape layouts.</summary>
     public double EffectivePageWidthMM =>
@@ -113,6 +114,9 @@ public class LayoutConfig
         LayoutStyle.Silhouette7   => (2, 4, 7),
         LayoutStyle.Silhouette8   => (2, 4, 8),
         LayoutStyle.Silhouette10  => (4, 3, 10),
+        LayoutStyle.SilhouetteA4_7 => (2, 4, 7),
+        LayoutStyle.SilhouetteA4_8 or LayoutStyle.SilhouetteE2E_8 => (2, 4, 8),
+        LayoutStyle.SilhouetteE2E_9 => (3, 3, 9),
         LayoutStyle.Custom        => (CustomRows, CustomCols, CustomRows * CustomCols),
         LayoutStyle.AutoFitVertical => CalculateAutoFit(false),
         LayoutStyle.AutoFitHorizontal => CalculateAutoFit(true),
