@@ -43,7 +43,7 @@ public class CoreTests : IDisposable
     {
         var engine = new LayoutEngine();
         foreach (var (layout, perPage, paperW, paperH) in new[] { (LayoutStyle.Vertical3x3, 9, 215.9, 279.4),
-                     (LayoutStyle.Silhouette8, 8, 215.9, 279.4), (LayoutStyle.SilhouetteA4_8, 8, 210, 297) })
+                     (LayoutStyle.Silhouette8, 8, 215.9, 279.4), (LayoutStyle.SilhouetteA4_8, 8, 210, 297), (LayoutStyle.Silhouette10, 10, 215.9, 355.6) })
         {
             var config = new LayoutConfig { Layout = layout, Dpi = 100, UseSilhouette = layout.IsSilhouette(), PageWidthMM = paperW, PageHeightMM = paperH };
             var slots = engine.CalculateSlots(config, false);
@@ -53,6 +53,9 @@ public class CoreTests : IDisposable
                 Assert.InRange(s.X, 0, config.EffectivePageWidthPx - s.Width);
                 Assert.InRange(s.Y, 0, config.EffectivePageHeightPx - s.Height);
             });
+            // No two cards overlap (rotated ones are given by their footprint)
+            Assert.All(slots, a => Assert.DoesNotContain(slots, b => b != a && a.X < b.X + b.Width - 1
+                && b.X < a.X + a.Width - 1 && a.Y < b.Y + b.Height - 1 && b.Y < a.Y + a.Height - 1));
         }
     }
 

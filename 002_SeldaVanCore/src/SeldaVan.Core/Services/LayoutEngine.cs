@@ -102,6 +102,8 @@ public class LayoutEngine : ILayoutEngine
             slot.SlotIndex = i;
             slot.Width = cardW;
             slot.Height = cardH;
+            if (config.Layout == LayoutStyle.Silhouette10 && slot.RotationDegrees != 0)
+                (slot.Width, slot.Height) = (cardH, cardW);
             slot.IsExcluded = config.ExcludedSlots.Contains(i + 1);
 
             if (isBackPage && (config.BackFlipMode == BackFlipMode.FlipVertical || config.BackFlipMode == BackFlipMode.FlipBoth))
@@ -204,12 +206,10 @@ public class LayoutEngine : ILayoutEngine
             y = pos.y;
         }
 
-        // Rotated cards: swap dims, center within the 2-slot footprint
+        // Rotated cards: the slot is their footprint (as for horizontal layouts); the positions
+        // above stand one (card height − card width) below it
         if (isRotated)
-        {
-            x += (cellH - cellW) / 2.0;
-            y += (cellW - cellH) / 2.0;
-        }
+            y -= cellH - cellW;
 
         return new CardSlot
         {
