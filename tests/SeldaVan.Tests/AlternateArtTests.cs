@@ -148,8 +148,7 @@ public class AlternateArtTests
     private static async Task<(MainViewModel, MainWindow, EditableCard, string)> LoadOneCard(string fileName)
     {
         var dir = Directory.CreateTempSubdirectory("seldavan-altart-").FullName;
-        var path = Path.Combine(dir, fileName);
-        using (var img = new ImageSharp.Image<Rgba32>(745, 1040, new Rgba32(30, 90, 160))) ImageSharp.ImageExtensions.SaveAsPng(img, path);
+        var path = CoreTests.WriteCard(dir, fileName, new Rgba32(30, 90, 160), 745, 1040);
         var vm = TestSetup.BuildViewModel();
         var main = new MainWindow { DataContext = vm };
         main.Show();
