@@ -104,6 +104,28 @@ public class CoreTests : IDisposable
         Assert.Contains(Enumerable.Range(16, 300), x => Enumerable.Range(sheet.Height - 16, 10).Any(y => sheet[x, y].R < 200));
     }
 
+    [Fact]
+    public async Task SheetRenderer_TurnsACardWithBleedInAHorizontalSlot()
+    {
+        var config = new LayoutConfig { Dpi = 100, Layout = LayoutStyle.Horizontal2x4, PaperSize = PaperSize.A3,
+            InputBleedMM = 3, CropBleedMM = 3, CornerRadiusMM = 0 };
+        var slots = new LayoutEngine().CalculateSlots(config, false);
+        var path = WriteCard(_dir, "banded.png", new Rgba32(200, 0, 0), 69, 94);
+        using (var img = Image.Load<Rgba32>(path))
+        {
+            for (int y = 0; y < 20; y++) for (int x = 0; x < 69; x++) img[x, y] = new Rgba32(0, 0, 200);
+            img.SaveAsPng(path);
+        }
+        slots[0].Card = new CardEntry { Path = path };
+
+        using var sheet = Image.Load<Rgba32>(await new SheetRenderer(new ColorAdjustmentService()).RenderSheetAsync(config, slots, false));
+        var s = slots[0];
+        Rgba32 At(double fx, double fy) => sheet[(int)(s.X + s.Width * fx), (int)(s.Y + s.Height * fy)];
+        // Upright, the blue top band would run along the slot's top edge; turned, it runs down one side
+        Assert.True(At(0.5, 0.1).R > 150, $"top middle is {At(0.5, 0.1)}");
+        Assert.True(At(0.05, 0.5).B > 150 || At(0.95, 0.5).B > 150, $"sides are {At(0.05, 0.5)} and {At(0.95, 0.5)}");
+    }
+
     [Theory]
     [InlineData(ExportMode.CombinedPdf, 4, 0)]
     [InlineData(ExportMode.SeparateFrontBack, 2, 2)]

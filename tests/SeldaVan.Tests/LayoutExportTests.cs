@@ -165,16 +165,21 @@ public class LayoutExportTests : IDisposable
         Assert.True(await TestSetup.WaitUntil(() => PreviewPixel(vm) == original), $"preview is {PreviewPixel(vm)}, was {original}");
     }
 
+    /// <summary>A 2-point .CUBE LUT that swaps red and blue.</summary>
+    private string WriteSwapCube()
+    {
+        var cube = Path.Combine(_dir, "swap.cube");
+        var rows = from b in new[] { 0, 1 } from g in new[] { 0, 1 } from r in new[] { 0, 1 } select $"{b} {g} {r}";
+        File.WriteAllLines(cube, ["TITLE \"Swap RB\"", "LUT_3D_SIZE 2", .. rows]);
+        return cube;
+    }
+
     [AvaloniaFact]
     public async Task CubeLut_SwappingRedAndBlue_GradesPreviewAndExport_KeptAcrossStarts_ClearRestores()
     {
         var vm = await LoadCardsAsync(5, new Rgba32(220, 30, 10));
         var original = PreviewPixel(vm);
-        var cube = Path.Combine(_dir, "swap.cube");
-        var rows = from b in new[] { 0, 1 } from g in new[] { 0, 1 } from r in new[] { 0, 1 } select $"{b} {g} {r}";
-        File.WriteAllLines(cube, ["TITLE \"Swap RB\"", "LUT_3D_SIZE 2", .. rows]);
-
-        vm.LoadCubeLutCommand.Execute(cube);
+        vm.LoadCubeLutCommand.Execute(WriteSwapCube());
         Assert.Equal("Swap RB", vm.CubeLutName);
         Assert.True(await TestSetup.WaitUntil(() => PreviewPixel(vm) is { B: > 200, R: < 40 }), $"preview is {PreviewPixel(vm)}");
 
@@ -191,6 +196,22 @@ public class LayoutExportTests : IDisposable
         Assert.Equal("None", vm.CubeLutName);
         Assert.True(await TestSetup.WaitUntil(() => PreviewPixel(vm) == original), $"preview is {PreviewPixel(vm)}");
         vm.ClearOutputFolderCommand.Execute(null);
+    }
+
+    [AvaloniaFact]
+    public async Task CubeLut_ABrokenFileAfterAGoodOne_LeavesTheCardsUngraded()
+    {
+        var vm = await LoadCardsAsync(1, new Rgba32(220, 30, 10));
+        var original = PreviewPixel(vm);
+        vm.LoadCubeLutCommand.Execute(WriteSwapCube());
+        Assert.True(await TestSetup.WaitUntil(() => PreviewPixel(vm) is { B: > 200, R: < 40 }), $"preview is {PreviewPixel(vm)}");
+
+        var broken = Path.Combine(_dir, "broken.cube");
+        File.WriteAllLines(broken, ["LUT_3D_SIZE 3", .. Enumerable.Repeat("0 0 0", 8)]);
+        vm.LoadCubeLutCommand.Execute(broken);
+        Assert.StartsWith("Failed to load .CUBE file", vm.StatusMessage);
+        Assert.Equal("None", vm.CubeLutName);
+        Assert.True(await TestSetup.WaitUntil(() => PreviewPixel(vm) == original), $"preview is {PreviewPixel(vm)}, was {original}");
     }
 
     [AvaloniaFact]

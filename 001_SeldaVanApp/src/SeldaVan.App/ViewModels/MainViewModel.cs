@@ -2184,6 +2184,8 @@ public partial class MainViewModel : ObservableObject
             StatusMessage = $"Failed to load .CUBE file: {ex.Message}";
             _activeLut = null;
             CubeLutName = "None";
+            _renderer.ClearCache();
+            DebouncedRefresh();
         }
     }
 

@@ -283,7 +283,11 @@ public class SheetRenderer : ISheetRenderer
         // scale card source to full render dimensions, then crop-clip to sheet.
         if (bleedPx > 0)
         {
-            card.Mutate(x => x.Resize(renderW, renderH));
+            double angle = Math.Abs(slot.RotationDegrees % 360);
+            bool sideways = (angle > 45 && angle < 135) || (angle > 225 && angle < 315);
+            card.Mutate(x => x.Resize(sideways ? renderH : renderW, sideways ? renderW : renderH));
+            if (slot.RotationDegrees != 0)
+                card.Mutate(x => x.Rotate((float)slot.RotationDegrees));
 
             int clipX = Math.Max(0, -drawX);
             int clipY = Math.Max(0, -drawY);
