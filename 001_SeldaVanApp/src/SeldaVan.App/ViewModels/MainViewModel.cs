@@ -2176,17 +2176,15 @@ public partial class MainViewModel : ObservableObject
                 ? Path.GetFileNameWithoutExtension(path)
                 : _activeLut.Title;
             StatusMessage = $"Loaded color LUT: {CubeLutName}";
-            _renderer.ClearCache();
-            DebouncedRefresh();
         }
         catch (Exception ex)
         {
             StatusMessage = $"Failed to load .CUBE file: {ex.Message}";
             _activeLut = null;
             CubeLutName = "None";
-            _renderer.ClearCache();
-            DebouncedRefresh();
         }
+        _renderer.ClearCache();
+        DebouncedRefresh();
     }
 
     [RelayCommand]

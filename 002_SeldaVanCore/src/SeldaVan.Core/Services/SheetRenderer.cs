@@ -280,40 +280,7 @@ public class SheetRenderer : ISheetRenderer
         int drawX = (int)(slot.X - bleedPx);
         int drawY = (int)(slot.Y - bleedPx);
 
-        // scale card source to full render dimensions, then crop-clip to sheet.
-        if (bleedPx > 0)
-        {
-            double angle = Math.Abs(slot.RotationDegrees % 360);
-            bool sideways = (angle > 45 && angle < 135) || (angle > 225 && angle < 315);
-            card.Mutate(x => x.Resize(sideways ? renderH : renderW, sideways ? renderW : renderH));
-            if (slot.RotationDegrees != 0)
-                card.Mutate(x => x.Rotate((float)slot.RotationDegrees));
-
-            int clipX = Math.Max(0, -drawX);
-            int clipY = Math.Max(0, -drawY);
-            int clipW = Math.Min(card.Width - clipX, sheet.Width - Math.Max(0, drawX));
-            int clipH = Math.Min(card.Height - clipY, sheet.Height - Math.Max(0, drawY));
-            if (clipX > 0 || clipY > 0 || clipW < card.Width || clipH < card.Height)
-            {
-                clipW = Math.Max(1, clipW);
-                clipH = Math.Max(1, clipH);
-                card.Mutate(x => x.Crop(new Rectangle(clipX, clipY, clipW, clipH)));
-                drawX = Math.Max(0, drawX);
-                drawY = Math.Max(0, drawY);
-            }
-
-            if (slot.FlipCard180)
-                card.Mutate(x => x.Rotate(180));
-
-            sheet.Mutate(x => x.DrawImage(card, new Point(drawX, drawY), 1f));
-            return Task.CompletedTask;
-        }
-
-        // no bleed: resize to slot size, rotating if needed
-        renderW = (int)slot.Width;
-        renderH = (int)slot.Height;
-        drawX = (int)slot.X;
-        drawY = (int)slot.Y;
+        // scale card source to full render dimensions, rotating if needed
         if (slot.RotationDegrees != 0)
         {
             double angle = Math.Abs(slot.RotationDegrees % 360);
@@ -327,6 +294,23 @@ public class SheetRenderer : ISheetRenderer
         else
         {
             card.Mutate(x => x.Resize(renderW, renderH));
+        }
+
+        // with bleed, crop-clip to sheet.
+        if (bleedPx > 0)
+        {
+            int clipX = Math.Max(0, -drawX);
+            int clipY = Math.Max(0, -drawY);
+            int clipW = Math.Min(card.Width - clipX, sheet.Width - Math.Max(0, drawX));
+            int clipH = Math.Min(card.Height - clipY, sheet.Height - Math.Max(0, drawY));
+            if (clipX > 0 || clipY > 0 || clipW < card.Width || clipH < card.Height)
+            {
+                clipW = Math.Max(1, clipW);
+                clipH = Math.Max(1, clipH);
+                card.Mutate(x => x.Crop(new Rectangle(clipX, clipY, clipW, clipH)));
+                drawX = Math.Max(0, drawX);
+                drawY = Math.Max(0, drawY);
+            }
         }
 
         if (slot.FlipCard180)
