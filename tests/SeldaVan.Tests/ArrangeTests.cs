@@ -100,6 +100,8 @@ public class ArrangeTests
         window.MouseMove(At(2));
         window.KeyPress(Key.D, RawInputModifiers.Control, PhysicalKey.D, "d");
         Assert.True(await TestSetup.WaitUntil(() => Order(vm).Count(n => n == "Charlie") == 2));
+        Assert.True(await TestSetup.WaitUntil(() => window.FindControl<ItemsControl>("SlotOverlayLayer")!.GetVisualDescendants()
+            .OfType<TextBlock>().Count(t => t.Text == "2×" && t.IsEffectivelyVisible) == 2), "the two copies show no 2× badge");
         window.MouseMove(At(5));
         window.KeyPress(Key.Delete, RawInputModifiers.None, PhysicalKey.Delete, null);
         Assert.True(await TestSetup.WaitUntil(() => !Order(vm).Contains("Delta")));
@@ -134,6 +136,10 @@ public class ArrangeTests
         Assert.Equal(90, vm.EditableCards[2].Rotation);
         Item("Sort A → Z").RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(MenuItem.ClickEvent));
         Assert.True(await TestSetup.WaitUntil(() => Order(vm)[..5].SequenceEqual(["Alpha", "Bravo", "Charlie", "Charlie", "Echo"])));
+
+        // moved to the next page, a card takes that page's first free slot
+        await vm.MoveToPageAsync(vm.EditableCards[0], 1);
+        Assert.Equal("Alpha", vm.EditableCards[9].DisplayName);
         window.Close();
     }
 
@@ -163,6 +169,17 @@ public class ArrangeTests
         await vm.ApplyBleedAsync(card, BleedGenerator.BleedMode.EdgeStretch);
         await vm.RevertCardCommand.ExecuteAsync(card);
         Assert.Equal(original, await File.ReadAllBytesAsync(card.Path));
+
+        // transparent corners outside the 3 mm rounding are filled from the card, out to the image's own corner pixels
+        using (var img = Image.Load<Rgba32>(card.Path))
+        {
+            foreach (var (cx, cy) in new[] { (0, 0), (622, 0), (0, 872), (622, 872) })
+                for (int y = cy; y < cy + 8; y++) for (int x = cx; x < cx + 8; x++) img[x, y] = default;
+            await img.SaveAsPngAsync(card.Path);
+        }
+        await vm.ApplyBleedAsync(card, BleedGenerator.BleedMode.MirrorFlip);
+        using (var bled = Image.Load<Rgba32>(card.Path))
+            Assert.All(new[] { (30, 30), (659, 30), (30, 909), (659, 909) }, p => Assert.Equal(255, bled[p.Item1, p.Item2].A));
     }
 
     [AvaloniaFact]
@@ -192,6 +209,15 @@ public class ArrangeTests
     public async Task Upscale_WithOnnxModelRunsTheTiledInference()
     {
         // One Resize ×4 (nearest) node: every output pixel is the input pixel at (x/4, y/4).
+        // A model given by its path is the one loaded, wherever it lies
+        var chosen = Path.Combine(Directory.CreateTempSubdirectory("seldavan-model-").FullName, "chosen.onnx");
+        await File.WriteAllBytesAsync(chosen, ResizeX4Model());
+        using (var upscaler = new ImageUpscaler(chosen))
+        {
+            upscaler.Initialize();
+            Assert.Equal("✓ Real-ESRGAN loaded — chosen.onnx", upscaler.BackendName);
+        }
+
         var modelDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SeldaVan", "models");
         Directory.CreateDirectory(modelDir);
         var modelPath = Path.Combine(modelDir, "realesrgan-x4.onnx");

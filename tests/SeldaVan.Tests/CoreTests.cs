@@ -8,6 +8,7 @@ using SixLabors.ImageSharp.PixelFormats;
 
 namespace SeldaVan.Tests;
 
+[Collection("Templates file")]
 public class CoreTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("seldavan-core-").FullName;
@@ -57,6 +58,11 @@ public class CoreTests : IDisposable
             Assert.All(slots, a => Assert.DoesNotContain(slots, b => b != a && a.X < b.X + b.Width - 1
                 && b.X < a.X + a.Width - 1 && a.Y < b.Y + b.Height - 1 && b.Y < a.Y + a.Height - 1));
         }
+
+        // A slot left out on a clone is not left out of the config it was cloned from
+        var original = new LayoutConfig { Dpi = 100 };
+        original.Clone().ExcludedSlots.Add(1);
+        Assert.False(engine.CalculateSlots(original, false)[0].IsExcluded);
     }
 
     [Fact]
@@ -124,6 +130,19 @@ public class CoreTests : IDisposable
         // Upright, the blue top band would run along the slot's top edge; turned, it runs down one side
         Assert.True(At(0.5, 0.1).R > 150, $"top middle is {At(0.5, 0.1)}");
         Assert.True(At(0.05, 0.5).B > 150 || At(0.95, 0.5).B > 150, $"sides are {At(0.05, 0.5)} and {At(0.95, 0.5)}");
+
+        // With no bleed kept, the card's whole 3 mm bleed is cropped, measured in the image's own pixels (here 200 DPI)
+        config.CropBleedMM = 0;
+        path = WriteCard(_dir, "fine.png", new Rgba32(0, 200, 0), 543, 740);
+        using (var img = Image.Load<Rgba32>(path))
+        {
+            for (int y = 24; y < 716; y++) for (int x = 24; x < 519; x++) img[x, y] = new Rgba32(200, 0, 0);
+            img.SaveAsPng(path);
+        }
+        slots[0].Card = new CardEntry { Path = path };
+        using var cropped = Image.Load<Rgba32>(await new SheetRenderer(new ColorAdjustmentService()).RenderSheetAsync(config, slots, false));
+        foreach (var (x, y) in new[] { (s.X + 2, s.Y + s.Height / 2), (s.X + s.Width / 2, s.Y + 2) })
+            Assert.True(cropped[(int)x, (int)y].R > 150, $"slot edge is {cropped[(int)x, (int)y]}");
     }
 
     [Theory]

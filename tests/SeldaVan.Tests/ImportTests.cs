@@ -68,8 +68,20 @@ public class ImportTests : IDisposable
         foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
             window.DragDrop(new Avalonia.Point(20, 20), step, data, DragDropEffects.Copy);
         Assert.True(await TestSetup.WaitUntil(() => Real(vm) == 4));
-        window.Close();
         Assert.Equal(new[] { "Bolt", "Delver", "Ring", "Snake" }, vm.EditableCards.Where(c => c.IsReal).Select(c => c.DisplayName).Order());
+
+        // A dropped image is copied into the app's own folder; removing one of two copies keeps the file for the other
+        data = new DataObject();
+        data.Set(DataFormats.Files, new[] { await window.StorageProvider.TryGetFileFromPathAsync(Path.Combine(Folder("c", "Fable.png"), "Fable.png")) });
+        foreach (var step in new[] { RawDragEventType.DragEnter, RawDragEventType.Drop })
+            window.DragDrop(new Avalonia.Point(20, 20), step, data, DragDropEffects.Copy);
+        Assert.True(await TestSetup.WaitUntil(() => vm.EditableCards.Any(c => c.DisplayName == "Fable")));
+        var fable = vm.EditableCards.First(c => c.DisplayName == "Fable");
+        Assert.Contains("Dropped_", fable.Path);
+        await vm.DuplicateCardCommand.ExecuteAsync(fable);
+        await vm.RemoveCardCommand.ExecuteAsync(fable);
+        Assert.True(File.Exists(vm.EditableCards.Single(c => c.DisplayName == "Fable").Path));
+        window.Close();
     }
 
     [AvaloniaFact]
@@ -111,6 +123,10 @@ public class ImportTests : IDisposable
 
         Assert.Equal(["m11 4", "lea 2", "lea 1"], cards.Select(c => $"{c.Set} {c.Quantity}"));
         Assert.NotEqual(cards[0].ImageUrl, cards[1].ImageUrl);
+
+        // One card in the main deck and in the sideboard counts the copies of both
+        cards = await new ScryfallService().ParseDecklistAsync("3 Lightning Bolt\nSideboard\n2 Lightning Bolt");
+        Assert.Equal(5, cards.Sum(c => c.Quantity));
     }
 
     [AvaloniaFact]

@@ -10,6 +10,7 @@ using Xunit;
 namespace SeldaVan.Tests;
 
 /// <summary>Layout and preview, templates, export, colour and the .CUBE LUT, through the view model.</summary>
+[Collection("Templates file")]
 public class LayoutExportTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("seldavan-layout-").FullName;
@@ -154,6 +155,9 @@ public class LayoutExportTests : IDisposable
         var vm = await LoadCardsAsync(1, new Rgba32(100, 120, 140));
         var original = PreviewPixel(vm);
 
+        vm.Gamma = 2.0;   // a gamma curve lifts the mid-tones without clipping them: 140 becomes 189
+        Assert.True(await TestSetup.WaitUntil(() => PreviewPixel(vm).B != original.B));
+        Assert.InRange(PreviewPixel(vm).B, 184, 194);
         vm.Brightness = 50;
         vm.Contrast = 20;
         Assert.True(await TestSetup.WaitUntil(() => PreviewPixel(vm).R > original.R + 20), $"preview stayed {PreviewPixel(vm)}");
@@ -229,6 +233,19 @@ public class LayoutExportTests : IDisposable
         vm.DeleteTemplateCommand.Execute(null);
         Assert.Equal("Cannot delete a built-in template.", vm.StatusMessage);
         Assert.Equal(count, vm.Templates.Count);
+
+        // A templates file that cannot be read is reported and kept, not written over with the one new template
+        var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SeldaVan", "templates.json");
+        var kept = File.Exists(file) ? File.ReadAllText(file) : null;
+        File.WriteAllText(file, "[{ \"Name\": \"Mine\", ");
+        try
+        {
+            vm.NewTemplateName = "New";
+            vm.SaveTemplateCommand.Execute(null);
+            Assert.StartsWith("Could not save template", vm.StatusMessage);
+            Assert.Equal("[{ \"Name\": \"Mine\", ", File.ReadAllText(file));
+        }
+        finally { if (kept == null) File.Delete(file); else File.WriteAllText(file, kept); }
 
         vm.CardFolderPath = Cards;
         await vm.ExportCommand.ExecuteAsync(null);

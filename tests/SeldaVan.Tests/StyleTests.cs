@@ -13,14 +13,15 @@ namespace SeldaVan.Tests;
 /// <summary>J16: frame style change through SeldaVan Pro (called from behind the licence gate) and revert.</summary>
 public class StyleTests
 {
-    /// <summary>A folder with one standard-frame card image (black border, red frame, light title bar), loaded as the user loads it.</summary>
+    /// <summary>A folder with one standard-frame card image (black border, red frame, light title bar, art box blue in its lower half), loaded as the user loads it.</summary>
     private static async Task<(MainViewModel Vm, EditableCard Card)> LoadCardAsync(string name)
     {
         var dir = Directory.CreateTempSubdirectory("seldavan-style-").FullName;
         using (var img = new Image<Rgba32>(745, 1040, new Rgba32(12, 12, 12)))
         {
             img.Mutate(c => c.Fill(Color.FromRgb(200, 52, 40), new RectangleF(34, 36, 677, 968))
-                             .Fill(Color.FromRgb(230, 160, 150), new RectangleF(56, 57, 633, 52)));
+                             .Fill(Color.FromRgb(230, 160, 150), new RectangleF(56, 57, 633, 52))
+                             .Fill(Color.FromRgb(40, 52, 200), new RectangleF(57, 347, 632, 231)));
             img.SaveAsPng(Path.Combine(dir, name + ".png"));
         }
         var vm = TestSetup.BuildViewModel();
@@ -56,6 +57,15 @@ public class StyleTests
                 for (var px = (int)x; px < (int)(x + w); px++)
                     if (styled[px, py] is { R: > 240, G: > 240, B: > 240 }) white++;
             Assert.True(white > 200, $"only {white} text pixels in the title field");
+        }
+
+        // A second change starts again from the original printing: the art's blue half begins halfway down its art box
+        await vm.ChangeCardStyleAsync(card, FrameStyle.ExtendedArt);
+        Assert.Null(vm.ErrorMessage);
+        using (var extended = Image.Load<Rgba32>(card.Path))
+        {
+            var art = extended[extended.Width / 2, (int)(extended.Height * 0.44)];
+            Assert.True(art.B > 150 && art.R < 100, $"the art at 44% down is {art}");
         }
 
         await vm.RevertCardStyleAsync(card);

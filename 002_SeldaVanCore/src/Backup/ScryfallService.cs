@@ -160,6 +160,7 @@ public class ScryfallService : IScryfallService
                             cardMap.TryGetValue(key, out card) ||
                             cardMap.TryGetValue(keyFront, out card))
                         {
+                            if (result.Contains(card)) { card.Quantity += entry.Quantity; continue; }
                             card.Quantity = entry.Quantity;
                             result.Add(card);
                         }

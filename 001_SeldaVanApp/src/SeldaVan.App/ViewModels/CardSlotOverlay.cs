@@ -15,6 +15,8 @@ public partial class CardSlotOverlay : ObservableObject
     public bool IsEmpty => Card == null || Card.IsPlaceholder;
     public bool HasCard => Card != null && Card.IsReal;
     public bool IsUpscaled => Card?.IsUpscaled ?? false;
+    public int CopyCount { get; set; }
+    public bool HasMultipleCopies => CopyCount > 1;
 
     [ObservableProperty] private bool isHovered;
     [ObservableProperty] private bool isDimmed;

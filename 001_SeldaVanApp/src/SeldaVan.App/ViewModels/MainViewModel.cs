@@ -996,7 +996,12 @@ public partial class MainViewModel : ObservableObject
         }
 
         var template = BuildTemplate(name);
-        _templates.SaveTemplate(template);
+        try { _templates.SaveTemplate(template); }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Could not save template: {ex.Message}";
+            return;
+        }
         RefreshTemplateList();
 
         SelectedTemplate = Templates.FirstOrDefault(t => t.Name == name);
@@ -1014,7 +1019,12 @@ public partial class MainViewModel : ObservableObject
         }
 
         var name = SelectedTemplate.Name;
-        _templates.DeleteTemplate(name);
+        try { _templates.DeleteTemplate(name); }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Could not delete template: {ex.Message}";
+            return;
+        }
         RefreshTemplateList();
         StatusMessage = $"Template \"{name}\" deleted";
     }
@@ -1187,7 +1197,8 @@ public partial class MainViewModel : ObservableObject
                         Height = slot.Height * mmPerPixel,
                         PageSlotIndex = i,
                         GlobalSlotIndex = PreviewPageIndex * slotsPerPage + i,
-                        Card = editCard
+                        Card = editCard,
+                        CopyCount = EditableCards.Count(c => c.IsReal && c.Path == editCard?.Path)
                     });
                 }
             }
@@ -1270,7 +1281,8 @@ public partial class MainViewModel : ObservableObject
                         Height = slot.Height * mmPerPixel,
                         PageSlotIndex = i,
                         GlobalSlotIndex = PreviewPageIndex * slotsPerPage + i,
-                        Card = editCard
+                        Card = editCard,
+                        CopyCount = EditableCards.Count(c => c.IsReal && c.Path == editCard?.Path)
                     });
                 }
             }
@@ -1566,10 +1578,11 @@ public partial class MainViewModel : ObservableObject
         var idx = EditableCards.IndexOf(card);
         if (idx < 0) return;
 
-        // Delete generated copy only if this card came from a drag-and-drop copy
+        // Delete generated copy only if this card came from a drag-and-drop copy that no other slot shows
         if (!string.IsNullOrEmpty(card.Path)
             && File.Exists(card.Path)
-            && card.Path.Contains(Path.Combine("SeldaVan", "Dropped_"), StringComparison.OrdinalIgnoreCase))
+            && card.Path.Contains(Path.Combine("SeldaVan", "Dropped_"), StringComparison.OrdinalIgnoreCase)
+            && !EditableCards.Any(c => c != card && c.IsReal && c.Path == card.Path))
         {
             try { File.Delete(card.Path); } catch { }
         }
@@ -1664,7 +1677,8 @@ public partial class MainViewModel : ObservableObject
         }
         if (slot < 0) slot = pageStart;
 
-        await InsertSlotAsync(srcIdx, slot, true);
+        // from an earlier page the removal shifts the slot back by one, so the card goes after it
+        await InsertSlotAsync(srcIdx, slot, before: srcIdx > slot);
     }
 
     /// <summary>Sorts cards alphabetically and re-pads to fill pages, restoring default arrangement.</summary>

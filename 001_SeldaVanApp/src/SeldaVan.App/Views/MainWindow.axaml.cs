@@ -1328,7 +1328,7 @@ public partial class MainWindow : Window
         copyBadge.Bind(Visual.IsVisibleProperty, new Binding("HasMultipleCopies") { FallbackValue = false });
         copyBadge.Child = new TextBlock
         {
-            Text = "4×",
+            [!TextBlock.TextProperty] = new Binding("CopyCount") { StringFormat = "{0}×" },
             FontSize = 3.5,
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF),
             FontWeight = FontWeight.Bold

@@ -100,7 +100,7 @@ public class LayoutConfig
     public int CustomCols { get; set; } = 3;
 
     // ─── Grid ───
-    public (int Cols, int Rows, int PerPage) GetGridDimensions() => Layout switch
+    public (int Rows, int Cols, int PerPage) GetGridDimensions() => Layout switch
     {
         LayoutStyle.Vertical3x3    => (3, 3, 9),
         LayoutStyle.Horizontal2x4 => (4, 2, 8),   // cols=rows swapped
@@ -128,7 +128,7 @@ public class LayoutConfig
     /// Returns (rows, cols, perPage) for a vertical layout. If horizontal=true,
     /// swaps card width/height to compute horizontal fit.
     /// </summary>
-    private (int Cols, int Rows, int PerPage) CalculateAutoFit(bool horizontal)
+    private (int Rows, int Cols, int PerPage) CalculateAutoFit(bool horizontal)
     {
         // For vertical: array cardW x cardH per slot.
         // For horizontal: same arrangement but each slot contains a rotated card (swap w/h).
@@ -140,5 +140,10 @@ public class LayoutConfig
         return (rows, cols, rows * cols);
     }
 
-    public LayoutConfig Clone() => (LayoutConfig)MemberwiseClone();
+    public LayoutConfig Clone()
+    {
+        var clone = (LayoutConfig)MemberwiseClone();
+        clone.ExcludedSlots = new HashSet<int>(ExcludedSlots);
+        return clone;
+    }
 }

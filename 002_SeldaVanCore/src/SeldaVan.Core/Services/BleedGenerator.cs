@@ -278,7 +278,7 @@ public static class BleedGenerator
         };
         foreach (var (cx, cy) in corners)
         {
-            if (Math.Abs(x - cx) < r && Math.Abs(y - cy) < r)
+            if (Math.Abs(x - cx) <= r && Math.Abs(y - cy) <= r)
             {
                 double dx = x - cx, dy = y - cy;
                 if (dx * dx + dy * dy > (double)r * r)

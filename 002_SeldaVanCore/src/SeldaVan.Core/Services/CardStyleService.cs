@@ -127,7 +127,9 @@ public class CardStyleService
 
             await Task.Run(() =>
             {
-                using var sourceFull = Image.Load<Rgba32>(cardImagePath);
+                // A card restyled before is rebuilt from its original printing, the one the source template describes
+                var backupPath = Path.Combine(Path.GetDirectoryName(cardImagePath) ?? ".", ".style-backups", Path.GetFileName(cardImagePath));
+                using var sourceFull = Image.Load<Rgba32>(File.Exists(backupPath) ? backupPath : cardImagePath);
 
                 // Detect bleed and strip it
                 sourceBleed = DetectBleed(sourceFull.Width, sourceFull.Height, sourceTemplate);

@@ -40,7 +40,7 @@ public class ImageUpscaler : IDisposable
     public void Initialize()
     {
         if (_session != null) return;
-        _modelPath = FindModelPath();
+        _modelPath ??= FindModelPath();
         TryInitOnnx();
     }
 

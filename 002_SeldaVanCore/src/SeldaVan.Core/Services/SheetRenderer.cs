@@ -268,7 +268,7 @@ public class SheetRenderer : ISheetRenderer
 
         if (cropDeltaMM > 0)
         {
-            int crop = (int)(cropDeltaMM / 25.4 * config.Dpi);
+            int crop = (int)(cropDeltaMM * card.Width / (config.CardWidthMM + 2 * cardBleedMM));   // in the image's own pixels
             int nw = Math.Max(1, card.Width - 2 * crop);
             int nh = Math.Max(1, card.Height - 2 * crop);
             card.Mutate(x => x.Crop(new Rectangle(crop, crop, nw, nh)));

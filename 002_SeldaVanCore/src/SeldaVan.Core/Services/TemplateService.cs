@@ -37,7 +37,7 @@ public class TemplateService : ITemplateService
     public void SaveTemplate(LayoutTemplate template)
     {
         template.IsBuiltIn = false;
-        var user = GetUserTemplates();
+        var user = GetUserTemplates(throwIfUnreadable: true);
         user.RemoveAll(t => t.Name == template.Name);
         user.Add(template);
         File.WriteAllText(_templatesPath, JsonSerializer.Serialize(user, JsonOpts));
@@ -45,12 +45,12 @@ public class TemplateService : ITemplateService
 
     public void DeleteTemplate(string name)
     {
-        var user = GetUserTemplates();
+        var user = GetUserTemplates(throwIfUnreadable: true);
         if (user.RemoveAll(t => t.Name == name) > 0)
             File.WriteAllText(_templatesPath, JsonSerializer.Serialize(user, JsonOpts));
     }
 
-    private List<LayoutTemplate> GetUserTemplates()
+    private List<LayoutTemplate> GetUserTemplates(bool throwIfUnreadable = false)
     {
         if (!File.Exists(_templatesPath)) return new();
         try
@@ -58,6 +58,6 @@ public class TemplateService : ITemplateService
             var json = File.ReadAllText(_templatesPath);
             return JsonSerializer.Deserialize<List<LayoutTemplate>>(json, JsonOpts) ?? new();
         }
-        catch { return new(); } // Corrupted file — ignore
+        catch when (!throwIfUnreadable) { return new(); } // Corrupted file — list none, but a save must not write over it
     }
 }

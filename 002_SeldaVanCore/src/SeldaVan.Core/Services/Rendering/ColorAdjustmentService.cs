@@ -17,7 +17,7 @@ public class ColorAdjustmentService : IColorAdjustmentService
         if (config.Saturation != 0)
             image.Mutate(ctx => ctx.Saturate(1f + config.Saturation / 100f));
         if (Math.Abs(config.Gamma - 1.0) > 0.001)
-            image.Mutate(ctx => ctx.Brightness((float)config.Gamma));  // ImageSharp has no gamma extension; approximate
+            ApplyGamma((Image<Rgba32>)image, config.Gamma);  // ImageSharp has no gamma extension
         if (config.Blackpoint > 0 || config.Whitepoint < 255)
             ApplyLevels((Image<Rgba32>)image, config.Blackpoint, config.Whitepoint);
         config.Lut?.Apply((Image<Rgba32>)image);
@@ -39,6 +39,23 @@ public class ColorAdjustmentService : IColorAdjustmentService
                     p.B = Clamp(p.B, black, range);
                 }
             }
+        });
+    }
+
+    private static void ApplyGamma(Image<Rgba32> image, double gamma)
+    {
+        var curve = new byte[256];
+        for (int i = 0; i < 256; i++)
+            curve[i] = (byte)Math.Round(255 * Math.Pow(i / 255.0, 1 / gamma));
+        image.ProcessPixelRows(accessor =>
+        {
+            for (int y = 0; y < accessor.Height; y++)
+                foreach (ref var p in accessor.GetRowSpan(y))
+                {
+                    p.R = curve[p.R];
+                    p.G = curve[p.G];
+                    p.B = curve[p.B];
+                }
         });
     }
 
