@@ -128,7 +128,7 @@ public class CardStyleService
             await Task.Run(() =>
             {
                 // A card restyled before is rebuilt from its original printing, the one the source template describes
-                var backupPath = Path.Combine(Path.GetDirectoryName(cardImagePath) ?? ".", ".style-backups", Path.GetFileName(cardImagePath));
+                var backupPath = StyleBackupPath(cardImagePath);
                 using var sourceFull = Image.Load<Rgba32>(File.Exists(backupPath) ? backupPath : cardImagePath);
 
                 // Detect bleed and strip it
@@ -817,19 +817,21 @@ public class CardStyleService
     /// </summary>
     public static bool RevertStyle(string cardImagePath)
     {
-        var backupDir = Path.Combine(Path.GetDirectoryName(cardImagePath) ?? ".", ".style-backups");
-        var backupPath = Path.Combine(backupDir, Path.GetFileName(cardImagePath));
+        var backupPath = StyleBackupPath(cardImagePath);
         if (!File.Exists(backupPath)) return false;
         File.Copy(backupPath, cardImagePath, overwrite: true);
         File.Delete(backupPath);
         return true;
     }
 
+    /// <summary>Where the original of a restyled card is kept: .style-backups beside it, under its own name.</summary>
+    private static string StyleBackupPath(string cardImagePath) =>
+        Path.Combine(Path.GetDirectoryName(cardImagePath) ?? ".", ".style-backups", Path.GetFileName(cardImagePath));
+
     private static void BackupOriginal(string path)
     {
-        var backupDir = Path.Combine(Path.GetDirectoryName(path) ?? ".", ".style-backups");
-        Directory.CreateDirectory(backupDir);
-        var backupPath = Path.Combine(backupDir, Path.GetFileName(path));
+        var backupPath = StyleBackupPath(path);
+        Directory.CreateDirectory(Path.GetDirectoryName(backupPath)!);
         // Only create the backup once — don't overwrite with intermediate states
         if (!File.Exists(backupPath))
             File.Copy(path, backupPath);
