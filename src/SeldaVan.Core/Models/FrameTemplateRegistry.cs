@@ -29,7 +29,7 @@ public static class FrameTemplateRegistry
     }
 
     // ─────────────────────────────────────────────────────────────────────
-    // Frame color parsing from colorIdentity
+    // Frame color parsing from the Scryfall colors array
     // ─────────────────────────────────────────────────────────────────────
 
     /// <summary>

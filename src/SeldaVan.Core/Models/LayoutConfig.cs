@@ -49,7 +49,7 @@ public class LayoutConfig
     public double BackOffsetYmm { get; set; } = 0;
     public double BackRotationDeg { get; set; } = 0;
 
-    // Mode 2 (two-input merge)
+    // Silhouette cutter
     public bool UseSilhouette { get; set; } = false;
 
     // Output

@@ -6,7 +6,7 @@ using SeldaVan.Core.Services.Interfaces;
 namespace SeldaVan.Core.Services;
 
 /// <summary>
-/// Loads/saves application settings from %APPDATA%\DeckPress\settings.json
+/// Loads/saves application settings from %APPDATA%\SeldaVan\settings.json
 /// </summary>
 public class AppSettingsService : IAppSettingsService
 {

@@ -22,8 +22,8 @@ public class CardScannerService : ICardScannerService
             .ToList();
 
         // Group by base name (strip [Back] suffix)
-        Dictionary<string, CardEntry> fronts = new(StringComparer.OrdinalIgnoreCase);
-        List<CardEntry> backCandidates = new();
+        Dictionary<string, CardEntry> backs = new(StringComparer.OrdinalIgnoreCase);
+        List<CardEntry> frontCandidates = new();
 
         foreach (string file in allFiles)
         {
@@ -34,26 +34,26 @@ public class CardScannerService : ICardScannerService
             {
                 entry.IsBackSide = true;
                 string baseName = NormalizeName(fileName);
-                fronts[baseName] = entry; // Key is the normalized name
+                backs[baseName] = entry; // Key is the normalized name
             }
             else
             {
-                backCandidates.Add(entry);
+                frontCandidates.Add(entry);
             }
         }
 
         // Split into double-sided pairs and single fronts
         CardScanResult result = new CardScanResult();
 
-        foreach (CardEntry candidate in backCandidates)
+        foreach (CardEntry candidate in frontCandidates)
         {
             string baseName = NormalizeName(candidate.DisplayName);
 
             // Check if any back's normalized name matches this candidate's normalized name
-            if (fronts.TryGetValue(baseName, out CardEntry back))
+            if (backs.TryGetValue(baseName, out CardEntry back))
             {
                 result.PairedCards.Add(new DoubleSidedCard { Front = candidate, Back = back });
-                fronts.Remove(baseName);
+                backs.Remove(baseName);
             }
             else
             {
@@ -78,7 +78,7 @@ public class CardScannerService : ICardScannerService
             for (int i = 0; i < card.Quantity; i++)
             {
                 orderedFronts.Add(card);
-                // Back for FrontOnly mode: none. Back for BothSides: card.CustomBack ?? defaultBack ?? empty
+                // Back for FrontsOnly export: none. Otherwise: card.CustomBack ?? defaultBack ?? empty
                 orderedBacks.Add(config.ExportMode == ExportMode.FrontsOnly
                     ? new CardEntry()
                     : (card.CustomBack ?? defaultBack ?? new CardEntry()));
@@ -98,8 +98,8 @@ public class CardScannerService : ICardScannerService
         int pageNum = 1;
         for (int offset = 0; offset < orderedFronts.Count; offset += cardsPerPage)
         {
-            List<CardEntry>? pageFronts = orderedFronts.Skip(offset).Take(cardsPerPage).ToList();
-            List<CardEntry>? pageBacks = orderedBacks.Skip(offset).Take(cardsPerPage).ToList();
+            List<CardEntry> pageFronts = orderedFronts.Skip(offset).Take(cardsPerPage).ToList();
+            List<CardEntry> pageBacks = orderedBacks.Skip(offset).Take(cardsPerPage).ToList();
 
             pages.Add(new PageBatch
             {

@@ -146,8 +146,8 @@ public static class DeckFileService
         {
             foreach (var cardEl in fronts.Elements("card"))
             {
-                // Card name comes from <query>, falling back to <n>
-                var query = cardEl.Element("query")?.Value ?? cardEl.Element("n")?.Value;
+                // Card name comes from <query>, falling back to <name>
+                var query = cardEl.Element("query")?.Value ?? cardEl.Element("name")?.Value;
                 if (string.IsNullOrWhiteSpace(query)) continue;
 
                 // Query may be a filename like "Card_Name_abc123.png" or a plain card name
