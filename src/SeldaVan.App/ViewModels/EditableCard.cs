@@ -17,7 +17,7 @@ public partial class EditableCard : ObservableObject
     [ObservableProperty] private bool isUpscaled = false;
     public BleedMode? BleedModeOverride { get; set; } = null;
 
-    // Convenience
+    // Backup copy of the original image (in .originals), if one was made
     public string? OriginalPath { get; set; }
 
     // Original decklist name from Scryfall

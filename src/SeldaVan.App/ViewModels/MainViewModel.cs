@@ -294,7 +294,6 @@ public partial class MainViewModel : ObservableObject
         PresetName = SelectedPreset?.Name ?? "Custom",
     };
 
-    private static readonly LayoutStyle[] _allLayouts = Enum.GetValues<LayoutStyle>();
 
 
     partial void OnUpdateVersionChanged(string? value) => OnPropertyChanged(nameof(UpdateMessage));
@@ -677,7 +676,7 @@ public partial class MainViewModel : ObservableObject
 
                     var thumb = await GenerateThumbnailAsync(card.Path);
                     card.CropBleedMM = dlBleed;
-                    if (!string.IsNullOrEmpty(card.Path)) newPaths.Add(card.Path!);
+                    if (!string.IsNullOrEmpty(card.Path)) newPaths.Add(card.Path);
 
                     for (var i = 0; i < toAdd; i++)
                     {
@@ -710,8 +709,8 @@ public partial class MainViewModel : ObservableObject
 
                     var thumb = await GenerateThumbnailAsync(pair.Front.Path);
                     pair.Front.CropBleedMM = dlBleed;
-                    if (!string.IsNullOrEmpty(pair.Front.Path)) newPaths.Add(pair.Front.Path!);
-                    if (!string.IsNullOrEmpty(pair.Back.Path)) newPaths.Add(pair.Back.Path!);
+                    if (!string.IsNullOrEmpty(pair.Front.Path)) newPaths.Add(pair.Front.Path);
+                    if (!string.IsNullOrEmpty(pair.Back.Path)) newPaths.Add(pair.Back.Path);
 
                     for (var i = 0; i < toAdd; i++)
                     {
@@ -888,18 +887,18 @@ public partial class MainViewModel : ObservableObject
     /// </summary>
     private List<PageBatch> BuildBatchesFromEditableCards(LayoutConfig config, CardEntry? defaultBack)
     {
-        var perPage = config.GetGridDimensions().Item3;
+        var perPage = config.GetGridDimensions().PerPage;
         var batches = new List<PageBatch>();
         var pageNum = 1;
 
         for (var i = 0; i < EditableCards.Count; i += perPage)
         {
-            var rowCards = EditableCards.Skip(i).Take(perPage).ToList();
-            if (rowCards.All(c => c.IsPlaceholder)) continue;
+            var pageCards = EditableCards.Skip(i).Take(perPage).ToList();
+            if (pageCards.All(c => c.IsPlaceholder)) continue;
 
             // Convert EditableCard to CardEntry, using back image if double-sided
-            var frontEntries = rowCards.Select(ec => ec.IsPlaceholder ? new CardEntry() : ec.Front).ToList();
-            var backEntries = rowCards.Select(ec =>
+            var frontEntries = pageCards.Select(ec => ec.IsPlaceholder ? new CardEntry() : ec.Front).ToList();
+            var backEntries = pageCards.Select(ec =>
             {
                 if (ec.IsPlaceholder) return new CardEntry();
                 if (config.ExportMode == ExportMode.FrontsOnly) return new CardEntry();
@@ -908,14 +907,14 @@ public partial class MainViewModel : ObservableObject
                 return ec.Front.CustomBack ?? defaultBack ?? new CardEntry();
             }).ToList();
 
-            var rowRotations = rowCards.Select(c => c.IsPlaceholder ? 0 : c.Rotation).ToList();
+            var pageRotations = pageCards.Select(c => c.IsPlaceholder ? 0 : c.Rotation).ToList();
 
             batches.Add(new PageBatch
             {
                 PageNumber = pageNum++,
                 FrontCards = frontEntries,
                 BackCards = backEntries,
-                Rotations = rowRotations
+                Rotations = pageRotations
             });
         }
 
@@ -1232,14 +1231,14 @@ public partial class MainViewModel : ObservableObject
 
             var pageSlots = EditableCards.Skip(PreviewPageIndex * slotsPerPage).Take(slotsPerPage).ToList();
 
-            List<CardEntry> frontsToShow;
+            List<CardEntry> facesToShow;
             if (IsBackPreview)
             {
                 CardEntry? defaultBack = null;
                 if (!string.IsNullOrEmpty(BackImagePath) && System.IO.File.Exists(BackImagePath))
                     defaultBack = new CardEntry { Path = BackImagePath };
 
-                frontsToShow = pageSlots.Select(ec =>
+                facesToShow = pageSlots.Select(ec =>
                     ec.IsPlaceholder ? new CardEntry() :
                     ec.Back != null ? ec.Back :
                     ec.Front.CustomBack ?? defaultBack ?? new CardEntry()
@@ -1247,20 +1246,19 @@ public partial class MainViewModel : ObservableObject
             }
             else
             {
-                frontsToShow = pageSlots.Select(ec => ec.IsPlaceholder ? new CardEntry() : ec.Front).ToList();
+                facesToShow = pageSlots.Select(ec => ec.IsPlaceholder ? new CardEntry() : ec.Front).ToList();
             }
 
             var slots = _layout.CalculateSlots(config, IsBackPreview);
-            for (int i = 0; i < slots.Count && i < frontsToShow.Count; i++)
+            for (int i = 0; i < slots.Count && i < facesToShow.Count; i++)
             {
-                slots[i].Card = frontsToShow[i];
+                slots[i].Card = facesToShow[i];
                 if (i < pageSlots.Count && pageSlots[i].IsReal)
                     slots[i].RotationDegrees += pageSlots[i].Rotation;
             }
 
             int previewDpi = 150;
-            var imageBytes = await _renderer.RenderPreviewAsync(config, slots, IsBackPreview, previewDpi);
-            PreviewData = imageBytes;
+            PreviewData = await _renderer.RenderPreviewAsync(config, slots, IsBackPreview, previewDpi);
 
             CardSlotOverlays.Clear();
             OverlayPageWidth = config.EffectivePageWidthMM;
@@ -1372,10 +1370,10 @@ public partial class MainViewModel : ObservableObject
                 var thumb = await GenerateThumbnailAsync(card.Path);
                 if (!string.IsNullOrEmpty(card.Path)) newPaths.Add(card.Path);
                 if (card.CustomBack is { Path: not null and not "" }) newPaths.Add(card.CustomBack.Path);
-                var sName = fromScryfall ? cardName : null;
+                var scryfallName = fromScryfall ? cardName : null;
                 typeMeta.TryGetValue(cardName, out var typeLine);
                 for (int i = 0; i < toAdd; i++)
-                    EditableCards.Add(new EditableCard { Front = card, Back = card.CustomBack, ThumbnailData = thumb, ScryfallName = sName, TypeLine = typeLine });
+                    EditableCards.Add(new EditableCard { Front = card, Back = card.CustomBack, ThumbnailData = thumb, ScryfallName = scryfallName, TypeLine = typeLine });
                 added += toAdd;
             }
 
@@ -1390,10 +1388,10 @@ public partial class MainViewModel : ObservableObject
                 var thumb = await GenerateThumbnailAsync(pair.Front.Path);
                 if (!string.IsNullOrEmpty(pair.Front.Path)) newPaths.Add(pair.Front.Path);
                 if (!string.IsNullOrEmpty(pair.Back.Path)) newPaths.Add(pair.Back.Path);
-                var sName = fromScryfall ? cardName : null;
+                var scryfallName = fromScryfall ? cardName : null;
                 typeMeta.TryGetValue(cardName, out var typeLine);
                 for (int i = 0; i < toAdd; i++)
-                    EditableCards.Add(new EditableCard { Front = pair.Front, Back = pair.Back, ThumbnailData = thumb, ScryfallName = sName, TypeLine = typeLine });
+                    EditableCards.Add(new EditableCard { Front = pair.Front, Back = pair.Back, ThumbnailData = thumb, ScryfallName = scryfallName, TypeLine = typeLine });
                 added += toAdd;
             }
 
@@ -1405,9 +1403,9 @@ public partial class MainViewModel : ObservableObject
 
             if (newPaths.Count > 0)
             {
-                var cacheconfig = BuildConfig();
+                var cacheConfig = BuildConfig();
                 var cacheProg = new Progress<BatchProgress>(p => StatusMessage = p.StatusMessage);
-                await _renderer.PreCacheCardsAsync(newPaths, cacheconfig, cacheProg);
+                await _renderer.PreCacheCardsAsync(newPaths, cacheConfig, cacheProg);
             }
 
             if (added > 0 && skipped > 0)
@@ -1514,20 +1512,20 @@ public partial class MainViewModel : ObservableObject
         {
             var thumb = await GenerateThumbnailAsync(card.Path);
             var cardName = ParseCardName(card.Path);
-            var sName = fromScryfall ? cardName : null;
+            var scryfallName = fromScryfall ? cardName : null;
             typeMeta.TryGetValue(cardName, out var typeLine);
             for (int i = 0; i < card.Quantity; i++)
-                EditableCards.Add(new EditableCard { Front = card, Back = card.CustomBack, ThumbnailData = thumb, ScryfallName = sName, TypeLine = typeLine });
+                EditableCards.Add(new EditableCard { Front = card, Back = card.CustomBack, ThumbnailData = thumb, ScryfallName = scryfallName, TypeLine = typeLine });
         }
 
         foreach (var pair in ScanResult.PairedCards)
         {
             var thumb = await GenerateThumbnailAsync(pair.Front.Path);
             var cardName = ParseCardName(pair.Front.Path);
-            var sName = fromScryfall ? cardName : null;
+            var scryfallName = fromScryfall ? cardName : null;
             typeMeta.TryGetValue(cardName, out var typeLine);
             for (int i = 0; i < pair.Front.Quantity; i++)
-                EditableCards.Add(new EditableCard { Front = pair.Front, Back = pair.Back, ThumbnailData = thumb, ScryfallName = sName, TypeLine = typeLine });
+                EditableCards.Add(new EditableCard { Front = pair.Front, Back = pair.Back, ThumbnailData = thumb, ScryfallName = scryfallName, TypeLine = typeLine });
         }
         PadToFullPages();
     }
@@ -1700,7 +1698,7 @@ public partial class MainViewModel : ObservableObject
         await RefreshPreviewAsync();
     }
 
-    /// <summary>Clears the current print est and all user loaded cards.</summary>
+    /// <summary>Clears the current print set and all user loaded cards.</summary>
     [RelayCommand]
     private async Task ResetAll()
     {
@@ -2087,7 +2085,7 @@ public partial class MainViewModel : ObservableObject
                 }
                 else
                 {
-                    Dbg($"  Identification skipped");
+                    Dbg("  Identification skipped");
                     StatusMessage = "Style change cancelled — card not identified.";
                     return;
                 }
@@ -2107,10 +2105,9 @@ public partial class MainViewModel : ObservableObject
             _ => targetStyle.ToString(),
         };
 
-        var displayAs = !string.IsNullOrEmpty(card.ScryfallName) ? card.ScryfallName : card.DisplayName;
-        StatusMessage = $"Changing {displayAs} to {styleName}...";
-        BusyMessage = $"AI Style Change\n{displayAs} → {styleName}";
-        Dbg($"  Set BusyMessage, calling ChangeStyleAsync...");
+        StatusMessage = $"Changing {autoName} to {styleName}...";
+        BusyMessage = $"AI Style Change\n{autoName} → {styleName}";
+        Dbg("  Set BusyMessage, calling ChangeStyleAsync...");
 
         var completed = false; // late progress reports must not bring the busy overlay back
         try
@@ -2128,19 +2125,19 @@ public partial class MainViewModel : ObservableObject
             if (!result.Success)
             {
                 Dbg($"  FAIL: {result.Error}");
-                StatusMessage = $"❌ Style change failed.";
+                StatusMessage = "❌ Style change failed.";
                 ErrorMessage = $"Style Change Failed\n\n{result.Error}";
                 return;
             }
 
             StatusMessage = result.CreditsRemaining.HasValue
-                ? $"Changed {displayAs} to {styleName} ✓  ({result.CreditsRemaining} credits remaining)"
-                : $"Changed {displayAs} to {styleName} ✓";
+                ? $"Changed {autoName} to {styleName} ✓  ({result.CreditsRemaining} credits remaining)"
+                : $"Changed {autoName} to {styleName} ✓";
         }
         catch (Exception ex)
         {
             Dbg($"  EXCEPTION: {ex.GetType().Name}: {ex.Message}\n{ex.StackTrace}");
-            StatusMessage = $"❌ Style change error.";
+            StatusMessage = "❌ Style change error.";
             ErrorMessage = $"Style Change Error\n\n{ex.Message}";
             return;
         }
@@ -2290,7 +2287,7 @@ public partial class MainViewModel : ObservableObject
             // Load the generated LUT
             LoadCubeLut(cubePath);
             CalibrationStatus = summary;
-            StatusMessage = $"Printer calibration LUT generated and loaded ✓";
+            StatusMessage = "Printer calibration LUT generated and loaded ✓";
         }
         catch (Exception ex)
         {
@@ -2367,9 +2364,9 @@ public partial class MainViewModel : ObservableObject
     {
         if (newPageIndex < 0 || newPageIndex >= PreviewPageCount) return;
         if (newPageIndex == PreviewPageIndex) return;
-        int per = _slotsPerPage;
+        int perPage = _slotsPerPage;
         // Ensure grid is expanded so the target page exists
-        int targetEnd = (newPageIndex + 1) * per;
+        int targetEnd = (newPageIndex + 1) * perPage;
         while (EditableCards.Count < targetEnd)
             EditableCards.Add(EditableCard.CreatePlaceholder());
         PreviewPageIndex = newPageIndex;
