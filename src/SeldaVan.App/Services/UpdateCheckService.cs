@@ -61,8 +61,7 @@ public class UpdateCheckService
     {
         try
         {
-            var asm = typeof(UpdateCheckService).Assembly;
-            return asm.GetName().Version ?? new Version(1, 0, 0);
+            return typeof(UpdateCheckService).Assembly.GetName().Version ?? new Version(1, 0, 0);
         }
         catch
         {

@@ -51,7 +51,7 @@ public partial class AlternateArtViewModel : ObservableObject
     {
         _communityClient = communityClient;
         CardName = cardName;
-        Log($"=== AlternateArtViewModel created ===");
+        Log("=== AlternateArtViewModel created ===");
         Log($"  CardName = \"{cardName}\"");
         Log($"  CardName.Length = {cardName.Length}");
         Log($"  CardName bytes = [{string.Join(", ", System.Text.Encoding.UTF8.GetBytes(cardName).Select(b => $"0x{b:X2}"))}]");
@@ -214,7 +214,7 @@ public partial class AlternateArtViewModel : ObservableObject
         var result = JsonSerializer.Deserialize<ScryfallPrintSearchResult>(json);
         if (result?.Data == null)
         {
-            Log($"  Deserialized but Data is null");
+            Log("  Deserialized but Data is null");
             return;
         }
         Log($"  Parsed {result.Data.Length} cards, total={result.TotalCards}, hasMore={result.HasMore}");

@@ -24,7 +24,6 @@ using SeldaVan.App.Services;
 using SeldaVan.App.ViewModels;
 using SeldaVan.Core.Models;
 using SeldaVan.Core.Services;
-using ImageSharp = SixLabors.ImageSharp;
 
 namespace SeldaVan.App.Views;
 
@@ -86,7 +85,7 @@ public partial class AlternateArtWindow : Window
             var popup = this.FindControl<Border>("DetailPopup");
             if (popup is not null)
             {
-                for (var v = sourceVisual as Visual; v is not null; v = v.GetVisualParent())
+                for (var v = sourceVisual; v is not null; v = v.GetVisualParent())
                     if (ReferenceEquals(v, popup)) return;
             }
         }
@@ -244,7 +243,7 @@ public partial class AlternateArtWindow : Window
             CornerRadius = new CornerRadius(8),
             ClipToBounds = true,
             Height = 200,
-            Background = new ImmutableSolidColorBrush(0xFF252535)
+            Background = TileBackground
         };
         var image = new Image { Stretch = Stretch.Uniform };
         image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
@@ -277,7 +276,7 @@ public partial class AlternateArtWindow : Window
         {
             FontSize = 10,
             FontWeight = FontWeight.SemiBold,
-            Foreground = new ImmutableSolidColorBrush(0xFFDDDDDD),
+            Foreground = TitleForeground,
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxLines = 1
         };
@@ -479,7 +478,7 @@ public partial class AlternateArtWindow : Window
         {
             FontSize = 13,
             FontWeight = FontWeight.Bold,
-            Foreground = new ImmutableSolidColorBrush(Color.FromUInt32(0xFFDDDDDD)),
+            Foreground = TitleForeground,
             VerticalAlignment = VerticalAlignment.Center
         };
         title.Bind(TextBlock.TextProperty, new Binding("Label"));

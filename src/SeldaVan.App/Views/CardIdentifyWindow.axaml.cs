@@ -81,7 +81,6 @@ public partial class CardIdentifyWindow : Window
             else
             {
                 if (matchStatus != null) matchStatus.Text = "No match found. Try a different name.";
-                _matchedCard = null;
             }
         }
         catch

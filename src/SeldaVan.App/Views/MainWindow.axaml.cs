@@ -18,7 +18,6 @@ using Avalonia.Media.Immutable;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
 using Microsoft.Extensions.DependencyInjection;
-using WindowClosingEventArgs = Avalonia.Controls.WindowClosingEventArgs;
 using SeldaVan.App.Converters;
 using SeldaVan.App.ViewModels;
 using SeldaVan.Core.Models;
@@ -42,8 +41,8 @@ public partial class MainWindow : Window
 
     private const double DragThreshold = 6; // pixels before drag activates
 
-    // Edge zone width as % of expanded viewbox
-    private const double EdgeZonePercent = 0.25;
+    // Share of a slot's width, at each side, where a drop inserts instead of swapping
+    private const double InsertZoneFraction = 0.25;
 
     // Cooldown between edge page navigations
     private const int EdgeNavCooldownMs = 600;
@@ -175,7 +174,7 @@ public partial class MainWindow : Window
         {
             Header = card.DisplayName,
             IsEnabled = false,
-            FontWeight = Avalonia.Media.FontWeight.SemiBold,
+            FontWeight = FontWeight.SemiBold,
         });
         contextMenu.Items.Add(new Separator());
 
@@ -368,7 +367,7 @@ public partial class MainWindow : Window
     /// </summary>
     private async Task SafeStyleChangeAsync(MainViewModel vm, EditableCard card, FrameStyle style)
     {
-        DebugLog($"=== SafeStyleChangeAsync ===");
+        DebugLog("=== SafeStyleChangeAsync ===");
         DebugLog($"  card={card.DisplayName}, style={style}");
         DebugLog($"  IsPro={vm.IsPro}, IsProConfigured={vm.IsProConfigured}");
         DebugLog($"  card.Path={card.Path}");
@@ -418,7 +417,7 @@ public partial class MainWindow : Window
                     _hoveredSlot = null;
                 }
 
-                // Suppress CardSlotControl, show overlay ghosts
+                // Mark the drag in the view model and rebuild the overlays
                 if (DataContext is MainViewModel vm)
                 {
                     vm.IsDraggingCard = true;
@@ -670,7 +669,7 @@ public partial class MainWindow : Window
         return menu;
     }
 
-    private async void MainWindow_Opened(object? sender, System.EventArgs e)
+    private async void MainWindow_Opened(object? sender, EventArgs e)
     {
         if (this.DataContext is MainViewModel vm)
         {
@@ -775,9 +774,9 @@ public partial class MainWindow : Window
         var xInSlot = posInViewbox.X - slotPixelLeft;
         var fraction = xInSlot / slotPixelWidth;
 
-        if (fraction < EdgeZonePercent)
+        if (fraction < InsertZoneFraction)
             return DropMode.InsertBefore;
-        if (fraction > (1.0 - EdgeZonePercent))
+        if (fraction > (1.0 - InsertZoneFraction))
             return DropMode.InsertAfter;
         return DropMode.Swap;
     }
@@ -863,7 +862,7 @@ public partial class MainWindow : Window
         await PickAndImportFilesAsync();
     }
 
-    private async System.Threading.Tasks.Task PickAndImportFilesAsync()
+    private async Task PickAndImportFilesAsync()
     {
         if (this.DataContext is not MainViewModel vm)
             return;
