@@ -256,7 +256,7 @@ public static class BleedGenerator
             mask = newMask;
             rgbData = newRgb;
 
-            if (iteration > (int)Math.Pow(2, 7)) break;
+            if (iteration > 128) break;
             iteration *= 2;
         }
 

@@ -72,8 +72,8 @@ public static class CardCompositor
         NormalizedRect srcArt = sourceTemplate.ArtBounds;
         NormalizedRect dstArt = targetTemplate.ArtBounds;
 
-        double srcAspect = (double)srcArt.Width * sourceTemplate.CanvasWidth / (srcArt.Height * sourceTemplate.CanvasHeight);
-        double dstAspect = (double)dstArt.Width * targetTemplate.CanvasWidth / (dstArt.Height * targetTemplate.CanvasHeight);
+        double srcAspect = srcArt.Width * sourceTemplate.CanvasWidth / (srcArt.Height * sourceTemplate.CanvasHeight);
+        double dstAspect = dstArt.Width * targetTemplate.CanvasWidth / (dstArt.Height * targetTemplate.CanvasHeight);
 
         // Scale art to fit target box
         int artW = w;
@@ -122,7 +122,7 @@ public static class CardCompositor
 
         // Fit the art into the target art bounds, preserving the source art box aspect
         NormalizedRect srcArt = sourceTemplate.ArtBounds;
-        double srcAspect = (double)srcArt.Width * sourceTemplate.CanvasWidth / (srcArt.Height * sourceTemplate.CanvasHeight);
+        double srcAspect = srcArt.Width * sourceTemplate.CanvasWidth / (srcArt.Height * sourceTemplate.CanvasHeight);
         int placedW = tw;
         int placedH = (int)(placedW / srcAspect);
         if (placedH > th) { placedH = th; placedW = (int)(placedH * srcAspect); }

@@ -89,7 +89,7 @@ public class CardStyleService
 
         try
         {
-            DebugLog($"=== ChangeStyleAsync ===");
+            DebugLog("=== ChangeStyleAsync ===");
             DebugLog($"  cardName={cardName}, targetStyle={targetStyle}");
 
             // Step 1: Look up card on Scryfall
@@ -246,11 +246,11 @@ public class CardStyleService
                 // Step 4d2: Set symbol from pre-fetched SVG
                 if (setSymbolImage != null)
                 {
-                    CompositSetSymbol(result, setSymbolImage, targetTemplate, targetW, targetH);
+                    CompositeSetSymbol(result, setSymbolImage, targetTemplate, targetW, targetH);
                     setSymbolImage.Dispose();
                 }
 
-                // Step 4e: Render card text (name, mana cost, type, rules, P/T, artist, collector info)
+                // Step 4e: Render card text (name, mana cost, type, rules, P/T)
                 _textRenderer.RenderAllText(result, targetTemplate, cardData);
 
                 // Step 5: Save with back-up
@@ -266,7 +266,7 @@ public class CardStyleService
                 {
                     result.SaveAsPng(cardImagePath);
                 }
-                DebugLog($"  saved");
+                DebugLog("  saved");
             }, ct);
 
             progress?.Report("Done!");
@@ -462,7 +462,7 @@ public class CardStyleService
     /// Composite set symbol into the template's set symbol bounds.
     /// Fits within the bounds keeping aspect ratio, right-aligned, vertically centered.
     /// </summary>
-    private static void CompositSetSymbol(
+    private static void CompositeSetSymbol(
         Image<Rgba32> result, Image<Rgba32> symbol, FrameTemplate template, int targetW, int targetH)
     {
         var (ssX, ssY, ssW, ssH) = template.SetSymbolBounds.ToPixels(targetW, targetH);
@@ -567,24 +567,24 @@ public class CardStyleService
 
         // Left color = colorRegions ∩ leftHalf
         using var leftMask = CombineMasksAnd(leftHalf, colorRegions);
-        using var leftLayer2 = leftFrame.Clone();
-        ApplyMask(leftLayer2, leftMask);
-        result.Mutate(ctx => ctx.DrawImage(leftLayer2, 1f));
+        using var leftMasked = leftFrame.Clone();
+        ApplyMask(leftMasked, leftMask);
+        result.Mutate(ctx => ctx.DrawImage(leftMasked, 1f));
         DebugLog("    left color × (leftHalf ∩ blendRegions)");
 
         // Right color = colorRegions ∩ rightHalf
         using var rightMask = CombineMasksAnd(rightHalf, colorRegions);
-        using var rightLayer2 = rightFrame.Clone();
-        ApplyMask(rightLayer2, rightMask);
-        result.Mutate(ctx => ctx.DrawImage(rightLayer2, 1f));
+        using var rightMasked = rightFrame.Clone();
+        ApplyMask(rightMasked, rightMask);
+        result.Mutate(ctx => ctx.DrawImage(rightMasked, 1f));
         DebugLog("    right color × (rightHalf ∩ blendRegions)");
 
         // Gold = goldFrame ∩ goldRegions
         if (goldRegions != null)
         {
-            using var goldLayer2 = goldFrame.Clone();
-            ApplyMask(goldLayer2, goldRegions);
-            result.Mutate(ctx => ctx.DrawImage(goldLayer2, 1f));
+            using var goldMasked = goldFrame.Clone();
+            ApplyMask(goldMasked, goldRegions);
+            result.Mutate(ctx => ctx.DrawImage(goldMasked, 1f));
             DebugLog("    gold × (title ∪ type ∪ pinline)");
         }
     }

@@ -149,7 +149,7 @@ public class CardTextRenderer : IDisposable
         {
             try
             {
-                var textOpt = new TextOptions(font) { WrappingLength = (float)w };
+                var textOpt = new TextOptions(font) { WrappingLength = w };
                 var measured = TextMeasurer.MeasureSize(text, textOpt);
                 yPos = y + (h - measured.Height) / 2f;
             }
@@ -162,7 +162,7 @@ public class CardTextRenderer : IDisposable
         var richText = new RichTextOptions(font)
         {
             Origin = new Vector2(x, yPos),
-            WrappingLength = (float)w,
+            WrappingLength = w,
             HorizontalAlignment = hAlign,
         };
 
@@ -522,7 +522,7 @@ public class CardTextRenderer : IDisposable
         var opts = new RichTextOptions(font)
         {
             Origin = new Vector2(x, y),
-            WrappingLength = (float)w,
+            WrappingLength = w,
             HorizontalAlignment = hAlign,
         };
 
@@ -534,7 +534,7 @@ public class CardTextRenderer : IDisposable
             var shadowOpts = new RichTextOptions(font)
             {
                 Origin = new Vector2(x + dx, y + dy),
-                WrappingLength = (float)w,
+                WrappingLength = w,
                 HorizontalAlignment = hAlign,
             };
             img.Mutate(ctx => ctx.DrawText(shadowOpts, text, shadowColor));

@@ -289,7 +289,7 @@ public class ScryfallService : IScryfallService
             }
         }
 
-        // Write metadata sidecar for AutoSortHelper
+        // Write metadata sidecar read back by MainViewModel.ReadCardMetadata
         var entries = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
         foreach (var card in cards)
         {

@@ -185,7 +185,7 @@ public class SheetRenderer : ISheetRenderer
         {
             if (offsetXpx != 0 || offsetYpx != 0)
             {
-                float penW = Math.Max(1, (float)(1.0 * preview.Dpi / 150.0));
+                float penW = Math.Max(1, (float)(preview.Dpi / 150.0));
                 var dashColor = Color.ParseHex("#FF4444");
 
                 sheet.Mutate(ctx =>
