@@ -191,6 +191,11 @@ public class ImportTests : IDisposable
         Assert.True(loaded.Success);
         Assert.Equal("2 Lightning Bolt\n1 Sol Ring", vm.DecklistText);
         Assert.Equal(folder, loaded.FolderPath);
+
+        // An MPC Autofill order: the name is the <query>, else the image file's <name>; its slots are the copies
+        File.WriteAllText(xml, "<order><fronts><card><slots>0,1</slots><name>Sol Ring.png</name></card>" +
+            "<card><slots>2</slots><name>bolt-art.png</name><query>Lightning Bolt</query></card></fronts></order>");
+        Assert.Equal("2 Sol Ring\n1 Lightning Bolt", DeckFileService.LoadDeck(xml).DecklistText);
     }
 
     [AvaloniaFact]
