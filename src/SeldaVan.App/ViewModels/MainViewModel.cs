@@ -294,8 +294,6 @@ public partial class MainViewModel : ObservableObject
         PresetName = SelectedPreset?.Name ?? "Custom",
     };
 
-
-
     partial void OnUpdateVersionChanged(string? value) => OnPropertyChanged(nameof(UpdateMessage));
 
     partial void OnGuidesStyleChanged(GuidesStyle value) => DebouncedRefresh();
@@ -1197,7 +1195,7 @@ public partial class MainViewModel : ObservableObject
                         PageSlotIndex = i,
                         GlobalSlotIndex = PreviewPageIndex * slotsPerPage + i,
                         Card = editCard,
-                        CopyCount = EditableCards.Count(c => c.IsReal && c.Path == editCard?.Path)
+                        CopyCount = CopyCountOf(editCard)
                     });
                 }
             }
@@ -1205,6 +1203,9 @@ public partial class MainViewModel : ObservableObject
         }
         catch { }
     }
+
+    /// <summary>How many real cards show the same image as this slot's card (the overlay's copy badge).</summary>
+    private int CopyCountOf(EditableCard? card) => EditableCards.Count(c => c.IsReal && c.Path == card?.Path);
 
     [RelayCommand]
     private async Task RefreshPreviewAsync()
@@ -1280,7 +1281,7 @@ public partial class MainViewModel : ObservableObject
                         PageSlotIndex = i,
                         GlobalSlotIndex = PreviewPageIndex * slotsPerPage + i,
                         Card = editCard,
-                        CopyCount = EditableCards.Count(c => c.IsReal && c.Path == editCard?.Path)
+                        CopyCount = CopyCountOf(editCard)
                     });
                 }
             }
