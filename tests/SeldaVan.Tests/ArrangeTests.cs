@@ -149,13 +149,20 @@ public class ArrangeTests
         var vm = await LoadCards(630, 880, "Card");   // 10 px per mm: the 3 mm bleed is 30 px
         var card = vm.EditableCards[0];
         var original = await File.ReadAllBytesAsync(card.Path);
+        var colour = Image.Load<Rgba32>(original)[315, 440];
         foreach (var mode in new[] { BleedGenerator.BleedMode.Auto, BleedGenerator.BleedMode.ContentAware,
                      BleedGenerator.BleedMode.MirrorFlip, BleedGenerator.BleedMode.EdgeStretch })
         {
             var thumb = card.ThumbnailData;
             await vm.ApplyBleedAsync(card, mode);
-            using (var bled = Image.Load(card.Path))
+            using (var bled = Image.Load<Rgba32>(card.Path))
+            {
                 Assert.Equal((690, 940), (bled.Width, bled.Height));
+                // the bleed's outer corners take the card's colour (Edge Stretch draws a black border)
+                if (mode != BleedGenerator.BleedMode.EdgeStretch)
+                    Assert.All(new[] { bled[0, 0], bled[689, 0], bled[0, 939], bled[689, 939] },
+                        c => Assert.True(Math.Abs(c.R - colour.R) + Math.Abs(c.G - colour.G) + Math.Abs(c.B - colour.B) < 9, $"{mode} corner is {c}, card is {colour}"));
+            }
             Assert.Equal(original, await File.ReadAllBytesAsync(Path.Combine(Path.GetDirectoryName(card.Path)!, ".originals", "Card.png")));
             Assert.Equal(mode, card.BleedModeOverride);
             Assert.NotSame(thumb, card.ThumbnailData);
@@ -180,6 +187,16 @@ public class ArrangeTests
         await vm.ApplyBleedAsync(card, BleedGenerator.BleedMode.MirrorFlip);
         using (var bled = Image.Load<Rgba32>(card.Path))
             Assert.All(new[] { (30, 30), (659, 30), (30, 909), (659, 909) }, p => Assert.Equal(255, bled[p.Item1, p.Item2].A));
+
+        // a mirrored bleed leaves the card's own edge rows and columns as they were
+        vm = await LoadCards(630, 880, "Noise");
+        card = vm.EditableCards[0];
+        using var before = Image.Load<Rgba32>(card.Path);
+        await vm.ApplyBleedAsync(card, BleedGenerator.BleedMode.MirrorFlip);
+        using (var bled = Image.Load<Rgba32>(card.Path))
+            for (int i = 0; i < 8; i++)
+                Assert.All(new[] { (i, 440), (629 - i, 440), (315, i), (315, 879 - i) },
+                    p => Assert.Equal(before[p.Item1, p.Item2], bled[p.Item1 + 30, p.Item2 + 30]));
     }
 
     [AvaloniaFact]

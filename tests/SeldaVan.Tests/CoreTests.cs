@@ -145,6 +145,32 @@ public class CoreTests : IDisposable
             Assert.True(cropped[(int)x, (int)y].R > 150, $"slot edge is {cropped[(int)x, (int)y]}");
     }
 
+    [Fact]
+    public async Task SheetRenderer_TurnsABackCardBeforeCuttingItsBleedAtTheSheetEdge()
+    {
+        // A 1 mm margin: the first column's 3 mm bleed runs past the sheet's left edge
+        var config = new LayoutConfig { Dpi = 100, InputBleedMM = 3, CropBleedMM = 3, CornerRadiusMM = 0, GuidesStyle = GuidesStyle.None,
+            ShowPageInfo = false, MarginMode = MarginMode.Simple, MarginLeftMM = 1, MarginTopMM = 1, BackFlipMode = BackFlipMode.FlipVertical };
+        var slots = new LayoutEngine().CalculateSlots(config, true);
+        var s = slots.OrderBy(x => x.X).First();
+        Assert.True(s.FlipCard180);
+        // 69 x 94 mm at 100 DPI, its left 3 mm bleed red: turned, that bleed lies beyond the slot's right edge
+        var path = WriteCard(_dir, "leftbleed.png", new Rgba32(0, 200, 0), 272, 370);
+        using (var img = Image.Load<Rgba32>(path))
+        {
+            for (int y = 0; y < 370; y++) for (int x = 0; x < 12; x++) img[x, y] = new Rgba32(200, 0, 0);
+            img.SaveAsPng(path);
+        }
+        s.Card = new CardEntry { Path = path };
+
+        using var sheet = Image.Load<Rgba32>(await new SheetRenderer(new ColorAdjustmentService()).RenderSheetAsync(config, slots, true));
+        var bleedPx = 3 / 25.4 * config.Dpi;
+        var right = sheet[(int)(s.X + s.Width + bleedPx / 2), (int)(s.Y + s.Height / 2)];
+        Assert.True(right.R > 150 && right.G < 60, $"right bleed is {right}");
+        var left = sheet[(int)(s.X + bleedPx / 2), (int)(s.Y + s.Height / 2)];
+        Assert.True(left.G > 150, $"left edge is {left}");
+    }
+
     [Theory]
     [InlineData(ExportMode.CombinedPdf, 4, 0)]
     [InlineData(ExportMode.SeparateFrontBack, 2, 2)]
@@ -166,6 +192,44 @@ public class CoreTests : IDisposable
         Assert.Equal(firstPdfPages, PdfReader.Open(main, PdfDocumentOpenMode.Import).PageCount);
         var backPdf = Directory.GetFiles(outDir, "*_Back.pdf").SingleOrDefault();
         Assert.Equal(backPdfPages, backPdf == null ? 0 : PdfReader.Open(backPdf, PdfDocumentOpenMode.Import).PageCount);
+    }
+
+    [Fact]
+    public async Task PdfExport_CountsOnlyTheBackPagesItRenders()
+    {
+        var config = new LayoutConfig { Dpi = 50, ExportMode = ExportMode.CombinedPdf };
+        var scan = new CardScanResult();
+        scan.FrontCards.Add(new CardEntry { Path = WriteCard(_dir, "f.png", Color.Blue), Quantity = 9,
+            CustomBack = new CardEntry { Path = WriteCard(_dir, "b.png", Color.Orange) } });
+        scan.FrontCards.Add(new CardEntry { Path = WriteCard(_dir, "single.png", Color.Green) });
+        var batches = new CardScannerService().CreatePageBatches(scan, config);
+        var progress = new Messages();
+
+        var main = await new PdfExportService(new LayoutEngine(), new SheetRenderer(new ColorAdjustmentService()))
+            .ExportAsync(batches, config, Path.Combine(_dir, "out"), progress);
+
+        Assert.Equal(3, PdfReader.Open(main, PdfDocumentOpenMode.Import).PageCount);
+        Assert.Equal(["Rendering page 1 of 3 (front 1 of 2)...", "Rendering page 2 of 3 (back 1)...", "Rendering page 3 of 3 (front 2 of 2)..."],
+            progress.Texts.Where(t => t.StartsWith("Rendering")));
+    }
+
+    private sealed class Messages : IProgress<BatchProgress>
+    {
+        public List<string> Texts { get; } = new();
+        public void Report(BatchProgress value) => Texts.Add(value.StatusMessage);
+    }
+
+    [Fact]
+    public void PresetService_DeletesTheCustomPresetOfOneGameOnly()
+    {
+        var presets = new PresetService();
+        var name = "Mini " + Guid.NewGuid();
+        presets.SaveCustomPreset(new CardSizePreset { Name = name, Game = "Pokémon" });
+        presets.SaveCustomPreset(new CardSizePreset { Name = name, Game = "Yu-Gi-Oh!" });
+
+        presets.DeleteCustomPreset(name, "Pokémon");
+
+        Assert.Equal(["Yu-Gi-Oh!"], presets.GetAllPresets().Where(p => p.Name == name).Select(p => p.Game));
     }
 
     [Fact]

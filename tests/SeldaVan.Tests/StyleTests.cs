@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using Avalonia.Threading;
 using SeldaVan.App.ViewModels;
 using SeldaVan.Core.Models;
+using SeldaVan.Core.Services;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.Drawing.Processing;
 using SixLabors.ImageSharp.PixelFormats;
@@ -86,5 +87,20 @@ public class StyleTests
         Assert.Contains("Could not find \"Zzyzx Unheard Of Card\"", vm.ErrorMessage);
         Assert.Equal(original, File.ReadAllBytes(card.Path));
         Assert.Null(vm.BusyMessage);
+    }
+
+    [AvaloniaFact]
+    public async Task Cancelled_LookupAndExtend_AreReportedAsCancelled()
+    {
+        var (_, card) = await LoadCardAsync("Lightning Bolt");
+        var api = new SeldaVanApiClient();
+        api.Configure("https://cards.example");
+        var cancelled = new CancellationToken(true);
+
+        var result = await new CardStyleService(api, new ScryfallService(), AppContext.BaseDirectory)
+            .ChangeStyleAsync(card.Path, "Lightning Bolt", FrameStyle.Borderless, ct: cancelled);
+        Assert.Equal("Operation cancelled.", result.Error);
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => api.ExtendArtAsync(new ArtExtendRequest(), ct: cancelled));
     }
 }

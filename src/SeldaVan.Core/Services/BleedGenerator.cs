@@ -325,7 +325,7 @@ public static class BleedGenerator
             for (int i = 0; i < bleed + seamBlend && i < srcW; i++)
             {
                 int srcXL = Math.Clamp(i, 0, srcW - 1);
-                int destXL = bleed - 1 - i + seamBlend;
+                int destXL = bleed - 1 - i;
                 if (destXL >= 0 && destXL < destW)
                     result[destXL, y + bleed] = source[srcXL, y];
             }
@@ -335,7 +335,7 @@ public static class BleedGenerator
             for (int i = 0; i < bleed + seamBlend && i < srcW; i++)
             {
                 int srcXR = Math.Clamp(srcW - 1 - i, 0, srcW - 1);
-                int destXR = srcW + bleed + i - seamBlend;
+                int destXR = srcW + bleed + i;
                 if (destXR >= 0 && destXR < destW)
                     result[destXR, y + bleed] = source[srcXR, y];
             }
@@ -345,7 +345,7 @@ public static class BleedGenerator
             for (int i = 0; i < bleed + seamBlend && i < srcH; i++)
             {
                 int srcYT = Math.Clamp(i, 0, srcH - 1);
-                int destYT = bleed - 1 - i + seamBlend;
+                int destYT = bleed - 1 - i;
                 if (destYT >= 0 && destYT < destH)
                     result[x + bleed, destYT] = source[x, srcYT];
             }
@@ -355,7 +355,7 @@ public static class BleedGenerator
             for (int i = 0; i < bleed + seamBlend && i < srcH; i++)
             {
                 int srcYB = Math.Clamp(srcH - 1 - i, 0, srcH - 1);
-                int destYB = srcH + bleed + i - seamBlend;
+                int destYB = srcH + bleed + i;
                 if (destYB >= 0 && destYB < destH)
                     result[x + bleed, destYB] = source[x, srcYB];
             }
@@ -499,8 +499,9 @@ public static class BleedGenerator
                 float t_row = 1f - (float)col / bleed;
                 float fade = t_col * t_row;
 
-                int diagX = destCornerX - dirX * (row + 1);
-                int diagY = destCornerY - dirY * (col + 1);
+                // the pixel one step nearer the card on the diagonal, already filled
+                int diagX = destCornerX - dirX * row;
+                int diagY = destCornerY - dirY * col;
                 diagX = Math.Clamp(diagX, 0, result.Width - 1);
                 diagY = Math.Clamp(diagY, 0, result.Height - 1);
                 var diagPx = result[diagX, diagY];

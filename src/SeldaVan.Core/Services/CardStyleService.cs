@@ -172,7 +172,10 @@ public class CardStyleService
             }, progress, ct);
 
             if (!apiResponse.Success || string.IsNullOrEmpty(apiResponse.ImageBase64))
+            {
+                (await setSymbolTask)?.Dispose();
                 return StyleChangeResult.Fail(apiResponse.Error ?? "Server returned no image.");
+            }
 
             // Await set symbol fetch
             Image<Rgba32>? setSymbolImage = null;
@@ -337,7 +340,7 @@ public class CardStyleService
             Image<Rgba32>? rasterized = null;
             try
             {
-                rasterized = RasterizeSvgToImage(svgData, 256);
+                rasterized = RasterizeSvgToImage(svgData, 256) ?? throw new NotSupportedException("Set symbol is not a rasterizable SVG");
             }
             catch
             {
@@ -378,6 +381,7 @@ public class CardStyleService
             if (svgType == null) throw new NotSupportedException("Svg.Skia not found");
 
             var svg = Activator.CreateInstance(svgType)!;
+            using IDisposable svgHandle = (IDisposable)svg;
             var svgString = System.Text.Encoding.UTF8.GetString(svgData);
 
             var loadMethod = svgType.GetMethod("FromSvg", new[] { typeof(string) });
@@ -388,6 +392,7 @@ public class CardStyleService
             var pictureProp = svgType.GetProperty("Picture");
             dynamic? picture = pictureProp != null ? pictureProp.GetValue(svg) : null;
             if (picture == null) throw new InvalidOperationException("SVG picture is null");
+            using IDisposable pictureHandle = picture;
 
             var cullRect = picture.CullRect;
             float svgWidth = cullRect.Width;
@@ -405,6 +410,7 @@ public class CardStyleService
             var info = Activator.CreateInstance(skImageInfoType, w, h);
             dynamic surface = skSurfaceType.GetMethod("Create", new[] { skImageInfoType })!
                 .Invoke(null, new[] { info })!;
+            using IDisposable surfaceHandle = surface;
 
             dynamic canvas = surface.Canvas;
             canvas.Clear();
@@ -805,7 +811,7 @@ public class CardStyleService
                 FrameLayout = card.FrameLayout,
             };
         }
-        catch
+        catch (Exception ex) when (ex is not OperationCanceledException and not HttpRequestException)
         {
             return null;
         }

@@ -80,11 +80,14 @@ public class ImageUpscaler : IDisposable
         }
 
         // Save off the calling thread
-        await Task.Run(() =>
+        try
         {
-            result.SaveAsPng(path);
+            await Task.Run(() => result.SaveAsPng(path), ct);
+        }
+        finally
+        {
             result.Dispose();
-        }, ct);
+        }
 
         progress?.Report(new UpscaleProgress { FileName = fileName, Status = $"{fileName}: upscale complete ✓", Percent = 100, IsComplete = true });
         return true;
@@ -130,6 +133,7 @@ public class ImageUpscaler : IDisposable
         {
             for (int tx = 0; tx < tilesX; tx++)
             {
+                if (ct.IsCancellationRequested) result.Dispose();
                 ct.ThrowIfCancellationRequested();
 
                 var srcX = Math.Min(tx * stepX, srcW - 1);

@@ -34,7 +34,9 @@ public class PdfExportService : IPdfExportService
             && batches.Any(b => b.BackCards.Any(c => c != null && !string.IsNullOrEmpty(c.Path) && File.Exists(c.Path)));
 
         int frontPageCount = batches.Count;
-        int expectedBackPages = hasAnyBacks ? batches.Count : 0;
+        int expectedBackPages = hasAnyBacks
+            ? batches.Count(b => b.BackCards.Any(c => c != null && !string.IsNullOrEmpty(c.Path) && File.Exists(c.Path)))
+            : 0;
         int totalPages = frontPageCount + expectedBackPages;
 
         string? primaryOutput = null;

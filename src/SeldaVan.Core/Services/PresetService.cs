@@ -53,10 +53,10 @@ public class PresetService : IPresetService
         _cache = null;
     }
 
-    public void DeleteCustomPreset(string name)
+    public void DeleteCustomPreset(string name, string game)
     {
         var customs = GetCustomPresets();
-        customs.RemoveAll(p => p.Name == name);
+        customs.RemoveAll(p => p.Name == name && p.Game == game);
         WriteCustom(customs);
         _cache = null;
     }

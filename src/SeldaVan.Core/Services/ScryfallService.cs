@@ -172,7 +172,8 @@ public class ScryfallService : IScryfallService
                 {
                     var key = NormalizeKey(entry.Name);
                     var keyFront = NormalizeKey(FrontPart(entry.Name));
-                    if (cardMap.ContainsKey(key) || cardMap.ContainsKey(keyFront)) continue;
+                    if (cardMap.ContainsKey(key) || cardMap.ContainsKey(keyFront) ||
+                        (entry.Set != null && cardMap.ContainsKey($"{entry.Set}/{entry.Number}"))) continue;
                     ct.ThrowIfCancellationRequested();
                     var c = await SearchSingleCardAsync(entry.Name, entry.Set, entry.Number, ct);
                     if (c != null) { c.Quantity = entry.Quantity; result.Add(c); }
@@ -215,7 +216,8 @@ public class ScryfallService : IScryfallService
             var resp = await Http.GetFromJsonAsync<JsonElement>(url, ct);
             return ParseSearchResults(resp);
         }
-        catch { return new List<ScryfallCard>(); }
+        // No match answers 404; a cancel or a failed connection is passed on to the caller
+        catch (Exception ex) when (ex is not OperationCanceledException and not HttpRequestException { StatusCode: null }) { return new List<ScryfallCard>(); }
     }
 
     public async Task DownloadCardsAsync(
@@ -272,7 +274,7 @@ public class ScryfallService : IScryfallService
                     StatusMessage = $"Downloading {current}/{totalCards}: {card.Name}"
                 });
 
-                if (downloadBacks && card.IsDoubleFaced)
+                if (downloadBacks && card.IsDoubleFaced && !string.IsNullOrEmpty(card.BackImageUrl))
                 {
                     var backPath = Path.Combine(outputDirectory,
                         $"{fileIndex:D3}_{safeName} [Back]{ext}");

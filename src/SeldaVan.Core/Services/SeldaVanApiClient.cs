@@ -123,7 +123,7 @@ public class SeldaVanApiClient : IDisposable
             var result = await response.Content.ReadFromJsonAsync<ArtExtendResponse>(JsonOpts, ct);
             return result ?? new ArtExtendResponse { Success = false, Error = "Empty response from server." };
         }
-        catch (TaskCanceledException)
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
         {
             return new ArtExtendResponse { Success = false, Error = "Request timed out (AI may be under heavy load)." };
         }

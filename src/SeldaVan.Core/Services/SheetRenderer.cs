@@ -52,17 +52,25 @@ public class SheetRenderer : ISheetRenderer
                 StatusMessage = $"Caching card {i + 1} of {unique.Count}..."
             });
             var img = await Image.LoadAsync<Rgba32>(unique[i], ct);
-            _colorService.ApplyAdjustments(img, config);
-            if (_autoUpscaler != null && _autoUpscaler.NeedsUpscale(img.Width, img.Height, _autoUpscaleCardWidthMM, _autoUpscaleCardHeightMM, _autoUpscaleTargetDpi))
+            try
             {
-                progress?.Report(new BatchProgress
+                _colorService.ApplyAdjustments(img, config);
+                if (_autoUpscaler != null && _autoUpscaler.NeedsUpscale(img.Width, img.Height, _autoUpscaleCardWidthMM, _autoUpscaleCardHeightMM, _autoUpscaleTargetDpi))
                 {
-                    CurrentPage = i + 1, TotalPages = unique.Count,
-                    StatusMessage = $"Upscaling card {i + 1} of {unique.Count} ({img.Width}×{img.Height} → {img.Width * _autoUpscaler.ScaleFactor}×{img.Height * _autoUpscaler.ScaleFactor})..."
-                });
-                var upscaled = await Task.Run(() => _autoUpscaler.UpscaleInMemory(img, ct), ct);
+                    progress?.Report(new BatchProgress
+                    {
+                        CurrentPage = i + 1, TotalPages = unique.Count,
+                        StatusMessage = $"Upscaling card {i + 1} of {unique.Count} ({img.Width}×{img.Height} → {img.Width * _autoUpscaler.ScaleFactor}×{img.Height * _autoUpscaler.ScaleFactor})..."
+                    });
+                    var upscaled = await Task.Run(() => _autoUpscaler.UpscaleInMemory(img, ct), ct);
+                    img.Dispose();
+                    img = upscaled;
+                }
+            }
+            catch
+            {
                 img.Dispose();
-                img = upscaled;
+                throw;
             }
             _sourceCache[unique[i]] = img;
         }
@@ -296,6 +304,10 @@ public class SheetRenderer : ISheetRenderer
             card.Mutate(x => x.Resize(renderW, renderH));
         }
 
+        // turned before the clip, so the clip takes off the part that lies past the sheet's edge
+        if (slot.FlipCard180)
+            card.Mutate(x => x.Rotate(180));
+
         // with bleed, crop-clip to sheet.
         if (bleedPx > 0)
         {
@@ -312,9 +324,6 @@ public class SheetRenderer : ISheetRenderer
                 drawY = Math.Max(0, drawY);
             }
         }
-
-        if (slot.FlipCard180)
-            card.Mutate(x => x.Rotate(180));
 
         sheet.Mutate(x => x.DrawImage(card, new Point(drawX, drawY), 1f));
         return Task.CompletedTask;

@@ -6,5 +6,5 @@ public interface IPresetService
 {
     List<CardSizePreset> GetAllPresets();
     void SaveCustomPreset(CardSizePreset preset);
-    void DeleteCustomPreset(string name);
+    void DeleteCustomPreset(string name, string game);
 }
