@@ -118,6 +118,8 @@ sealed class MpcCardDef
     public string DateModified { get; set; } = "";
     public string CardType { get; set; } = "CARD";
     public string Extension { get; set; } = "png";
+    /// <summary>Drive answers a download of this file with its "can't scan this file for viruses" page, as it does for large files.</summary>
+    public bool DriveScanWarning { get; set; }
 }
 sealed class AppVersion { public string Version { get; set; } = ""; public string Channel { get; set; } = "stable"; public string? ReleasedAt { get; set; } public string? Changelog { get; set; } public string? DownloadUrl { get; set; } }
 sealed class ProDef { public string Tier { get; set; } = "free"; public bool Active { get; set; } public int CreditsTotal { get; set; } = 25; }
@@ -924,6 +926,15 @@ sealed class Sites
         var card = _c.Mpc.Cards.FirstOrDefault(c => c.Identifier == r.Q("id"));
         Resp Missing() => Resp.Text(404, "<html><body>Sorry, the file you have requested does not exist.</body></html>", "text/html; charset=utf-8");
         if (card == null) return Missing();
+        if (r.Path == "/uc" && card.DriveScanWarning)
+            return Resp.Text(200, $"<!DOCTYPE html><html><head><title>Google Drive - Virus scan warning</title><meta http-equiv=\"content-type\" content=\"text/html; charset=utf-8\"/>"
+                + "<style>body{font-family:Roboto,Arial,sans-serif;margin:0;background:#fff;color:#202124}.uc-main{padding-top:50px;text-align:center}"
+                + ".uc-error-caption{color:#202124;font-size:22px;line-height:28px}.uc-warning-subcaption{color:#5f6368;font-size:14px;line-height:20px}"
+                + ".jfk-button{border-radius:4px;padding:0 24px;height:36px;background:#1a73e8;color:#fff;border:0}</style></head><body><p>Google Drive can't scan this file for viruses.</p>"
+                + $"<p>{card.Name}.{card.Extension} ({MpcFull(card).Length / 1e6:F1}M) is too large for Google to scan for viruses. Would you still like to download this file?</p>"
+                + $"<form id=\"download-form\" action=\"https://drive.usercontent.google.com/download\" method=\"get\"><input type=\"submit\" value=\"Download anyway\">"
+                + $"<input type=\"hidden\" name=\"id\" value=\"{card.Identifier}\"><input type=\"hidden\" name=\"export\" value=\"download\"><input type=\"hidden\" name=\"confirm\" value=\"t\"></form></body></html>",
+                "text/html; charset=utf-8");
         if (r.Path == "/uc") return Resp.Bytes(MpcFull(card), "image/png");
         if (r.Path == "/thumbnail")
         {

@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.VisualTree;
 using SeldaVan.App.ViewModels;
 using SeldaVan.App.Views;
+using SeldaVan.Core.Services;
 using SixLabors.ImageSharp.PixelFormats;
 using ImageSharp = SixLabors.ImageSharp;
 using Xunit;
@@ -91,6 +92,24 @@ public class AlternateArtTests
         Assert.NotEqual(thumbBefore, card.ThumbnailData);
         Assert.Contains("Applied Sans bordure (FR) art + bleed", vm.StatusMessage);
         main.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task AlternateArt_ASourceThatFailsStaysInView_AndADrivePageIsNotTakenForTheImage()
+    {
+        // MPC Autofill does not answer: its failure stays in the status line, though printings were found
+        var art = new AlternateArtViewModel(new CommunityCardClient(), "Counterspell") { MpcAutofillUrl = "https://mpcfill.com/gone" };
+        await art.LoadAllAsync();
+        Assert.NotEmpty(art.ScryfallPrintings);
+        Assert.Equal("MPC Autofill: could not load sources", art.StatusMessage);
+
+        // Drive answers the download of this one with its virus-scan page: the full-size thumbnail is taken instead
+        art = new AlternateArtViewModel(new CommunityCardClient(), "Counterspell");
+        await art.LoadAllAsync();
+        art.SelectedItem = Assert.Single(art.MpcAutofillCards);
+        await art.ConfirmSelectionAsync();
+        Assert.Equal("Done", art.StatusMessage);
+        Assert.True(ImageSharp.Image.Identify(art.DownloadedPath!)?.Width > 1000, "no image downloaded");
     }
 
     [AvaloniaFact]

@@ -60,6 +60,14 @@ public class ImportTests : IDisposable
         Assert.True(await TestSetup.WaitUntil(() => vm.PreviewData is { Length: > 0 }));
         Assert.True(vm.HasCards);
 
+        // A copy keeps the card's type and its turn
+        var bolt = vm.EditableCards.First(c => c.DisplayName == "Bolt");
+        await vm.RotateCardRightCommand.ExecuteAsync(bolt);
+        await vm.DuplicateCardCommand.ExecuteAsync(bolt);
+        var copy = vm.EditableCards[vm.EditableCards.IndexOf(bolt) + 1];
+        Assert.Equal((90, "2 Creatures, 2 Instants — Total: 4"), (copy.Rotation, vm.TypeBreakdown));
+        await vm.RemoveCardCommand.ExecuteAsync(copy);
+
         // A second folder dropped on the window adds only the cards not there yet
         var window = new MainWindow { DataContext = vm };
         window.Show();
@@ -82,6 +90,14 @@ public class ImportTests : IDisposable
         await vm.RemoveCardCommand.ExecuteAsync(fable);
         Assert.True(File.Exists(vm.EditableCards.Single(c => c.DisplayName == "Fable").Path));
         window.Close();
+
+        // A folder holding a damaged image says so, and the busy overlay goes
+        vm = TestSetup.BuildViewModel();
+        vm.CardFolderPath = Folder("d", "Good.png");
+        File.WriteAllText(Path.Combine(vm.CardFolderPath, "Damaged.png"), "not an image");
+        await vm.LoadCardsFromFolderCommand.ExecuteAsync(null);
+        Assert.Null(vm.BusyMessage);
+        Assert.StartsWith("Error:", vm.StatusMessage);
     }
 
     [AvaloniaFact]
@@ -127,6 +143,16 @@ public class ImportTests : IDisposable
         // One card in the main deck and in the sideboard counts the copies of both
         cards = await new ScryfallService().ParseDecklistAsync("3 Lightning Bolt\nSideboard\n2 Lightning Bolt");
         Assert.Equal(5, cards.Sum(c => c.Quantity));
+
+        // A misspelt name with its set and number is found once, by the printing
+        cards = await new ScryfallService().ParseDecklistAsync("1 Lightnin Bolt (M11) 149");
+        Assert.Equal(["Lightning Bolt m11 1"], cards.Select(c => $"{c.Name} {c.Set} {c.Quantity}"));
+
+        // A meld card has no back face of its own: its front is downloaded, and no back is asked for
+        cards = await new ScryfallService().ParseDecklistAsync("1 Bruna, the Fading Light");
+        var dir = Path.Combine(_dir, "meld");
+        await new ScryfallService().DownloadCardsAsync(cards, dir, downloadBacks: true);
+        Assert.Equal(["001_Bruna, the Fading Light.png", "_metadata.json"], Directory.GetFiles(dir).Select(Path.GetFileName).Order(StringComparer.Ordinal));
     }
 
     [AvaloniaFact]

@@ -160,6 +160,7 @@ public partial class AlternateArtViewModel : ObservableObject
         var communityTask = LoadCommunityAsync();
         var mpcTask = LoadMpcAutofillAsync();
         await Task.WhenAll(scryfallTask, communityTask, mpcTask);
+        if (StatusMessage != "Loading...") return; // a source reported its failure, or the user picked an item: leave that in view
         var counts = new List<string>();
         if (ScryfallPrintings.Count > 0) counts.Add($"{ScryfallPrintings.Count} printings");
         if (CommunityCards.Count > 0) counts.Add($"{CommunityCards.Count} community");
@@ -528,15 +529,15 @@ public partial class AlternateArtViewModel : ObservableObject
                 var downloadUrl = $"https://drive.google.com/uc?export=download&id={SelectedItem.MpcIdentifier}";
                 Log($"MPC download: {downloadUrl}");
                 var bytes = await Http.GetByteArrayAsync(downloadUrl);
-                if (bytes.Length < 1000)
+                if (bytes.Length < 1000 || bytes[0] == '<')
                 {
-                    Log($"MPC download: small response ({bytes.Length}), trying direct thumbnail fallback");
+                    Log($"MPC download: small or HTML response ({bytes.Length}), trying direct thumbnail fallback");
                     var fallback = $"https://drive.google.com/thumbnail?sz=w2000-h2000&id={SelectedItem.MpcIdentifier}";
                     bytes = await Http.GetByteArrayAsync(fallback);
                 }
-                if (bytes.Length < 1000)
+                if (bytes.Length < 1000 || bytes[0] == '<')
                 {
-                    StatusMessage = "Download failed — file too small (may require Google Drive auth)";
+                    StatusMessage = "Download failed — no image received (may require Google Drive auth)";
                     return;
                 }
                 await File.WriteAllBytesAsync(tempPath, bytes);

@@ -159,8 +159,7 @@ public partial class MainViewModel : ObservableObject
             _ = Task.Run(async () =>
             {
                 await _license.RevalidateAsync();
-                OnPropertyChanged(nameof(IsPro));
-                OnPropertyChanged(nameof(LicenseTier));
+                Dispatcher.UIThread.Post(RefreshLicenseStatus);
             });
         }
     }
@@ -771,6 +770,7 @@ public partial class MainViewModel : ObservableObject
         finally
         {
             IsImporting = false;
+            BusyMessage = null;
         }
     }
 
@@ -873,6 +873,8 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
+            // a cancelled or failed export must not leave its upscaler in the renderer the preview shares
+            (_renderer as SheetRenderer)?.SetAutoUpscaler(null, 63.0, 88.0, 600);
             IsProcessing = false;
             BusyMessage = null;
         }
@@ -1322,7 +1324,15 @@ public partial class MainViewModel : ObservableObject
     [RelayCommand]
     private async Task LoadCardsFromFolderAsync()
     {
-        await LoadCardsFromFolderCoreAsync(false);
+        try
+        {
+            await LoadCardsFromFolderCoreAsync(false);
+        }
+        catch (Exception ex)
+        {
+            StatusMessage = $"Error: {ex.Message}";
+            BusyMessage = null;
+        }
     }
 
     private async Task LoadCardsFromFolderCoreAsync(bool fromScryfall)
@@ -1474,7 +1484,7 @@ public partial class MainViewModel : ObservableObject
         try
         {
             var json = System.IO.File.ReadAllText(metaPath);
-            var doc = System.Text.Json.JsonDocument.Parse(json);
+            using var doc = System.Text.Json.JsonDocument.Parse(json);
             foreach (var prop in doc.RootElement.EnumerateObject())
             {
                 if (prop.Value.TryGetProperty("TypeLine", out var tl))
@@ -1606,6 +1616,9 @@ public partial class MainViewModel : ObservableObject
             Front = card.Front,
             Back = card.Back,
             ThumbnailData = card.ThumbnailData,
+            ScryfallName = card.ScryfallName,
+            TypeLine = card.TypeLine,
+            Rotation = card.Rotation,
         };
 
         EditableCards.Insert(idx + 1, dup);

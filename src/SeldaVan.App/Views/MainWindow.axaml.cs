@@ -699,6 +699,7 @@ public partial class MainWindow : Window
         if (thumbData is { Length: > 0 })
         {
             using var stream = new MemoryStream(thumbData);
+            (image.Source as IDisposable)?.Dispose();
             image.Source = new Bitmap(stream);
         }
 
