@@ -528,14 +528,16 @@ public partial class AlternateArtViewModel : ObservableObject
                 StatusMessage = $"Downloading from MPC Autofill ({SelectedItem.MpcSourceName})...";
                 var downloadUrl = $"https://drive.google.com/uc?export=download&id={SelectedItem.MpcIdentifier}";
                 Log($"MPC download: {downloadUrl}");
+                // a tiny answer or an HTML page (Drive's sign-in or virus-scan warning) is no image
+                static bool NoImage(byte[] answer) => answer.Length < 1000 || answer[0] == '<';
                 var bytes = await Http.GetByteArrayAsync(downloadUrl);
-                if (bytes.Length < 1000 || bytes[0] == '<')
+                if (NoImage(bytes))
                 {
                     Log($"MPC download: small or HTML response ({bytes.Length}), trying direct thumbnail fallback");
                     var fallback = $"https://drive.google.com/thumbnail?sz=w2000-h2000&id={SelectedItem.MpcIdentifier}";
                     bytes = await Http.GetByteArrayAsync(fallback);
                 }
-                if (bytes.Length < 1000 || bytes[0] == '<')
+                if (NoImage(bytes))
                 {
                     StatusMessage = "Download failed — no image received (may require Google Drive auth)";
                     return;

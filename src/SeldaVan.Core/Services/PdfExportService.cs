@@ -30,13 +30,12 @@ public class PdfExportService : IPdfExportService
         double wPt = config.EffectivePageWidthMM / 25.4 * 72.0;
         double hPt = config.EffectivePageHeightMM / 25.4 * 72.0;
 
-        var hasAnyBacks = config.ExportMode != ExportMode.FrontsOnly
-            && batches.Any(b => b.BackCards.Any(c => c != null && !string.IsNullOrEmpty(c.Path) && File.Exists(c.Path)));
-
-        int frontPageCount = batches.Count;
-        int expectedBackPages = hasAnyBacks
+        int expectedBackPages = config.ExportMode != ExportMode.FrontsOnly
             ? batches.Count(b => b.BackCards.Any(c => c != null && !string.IsNullOrEmpty(c.Path) && File.Exists(c.Path)))
             : 0;
+        var hasAnyBacks = expectedBackPages > 0;
+
+        int frontPageCount = batches.Count;
         int totalPages = frontPageCount + expectedBackPages;
 
         string? primaryOutput = null;
