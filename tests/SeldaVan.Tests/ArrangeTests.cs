@@ -223,6 +223,26 @@ public class ArrangeTests
     }
 
     [AvaloniaFact]
+    public async Task Upscale_OnExport_LeavesTheCardsOwnPixelsToTheNextExportWithoutIt()
+    {
+        var vm = await LoadCards(60, 84, "Noise");   // 24 DPI on a 63×88 mm card
+        vm.Dpi = 100;
+        vm.ExportMode = SeldaVan.Core.Enums.ExportMode.PngPages;
+        async Task<byte[]> Export(bool upscale)
+        {
+            vm.AutoUpscaleOnExport = upscale;
+            vm.OutputFolderPath = Directory.CreateTempSubdirectory("seldavan-upscale-export-").FullName;
+            await vm.ExportCommand.ExecuteAsync(null);
+            Assert.StartsWith("Export complete", vm.StatusMessage);
+            return await File.ReadAllBytesAsync(Assert.Single(Directory.GetFiles(vm.OutputFolderPath, "*_Front_001.png")));
+        }
+
+        var own = await Export(false);
+        Assert.NotEqual(own, await Export(true));
+        Assert.Equal(own, await Export(false));
+    }
+
+    [AvaloniaFact]
     public async Task Upscale_WithOnnxModelRunsTheTiledInference()
     {
         // One Resize ×4 (nearest) node: every output pixel is the input pixel at (x/4, y/4).

@@ -873,8 +873,11 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            // a cancelled or failed export must not leave its upscaler in the renderer the preview shares
+            // no export, cancelled or failed ones included, may leave its upscaler or the cards it
+            // upscaled in the renderer the preview shares
             (_renderer as SheetRenderer)?.SetAutoUpscaler(null, 63.0, 88.0, 600);
+            if (AutoUpscaleOnExport)
+                _renderer.ClearCache();
             IsProcessing = false;
             BusyMessage = null;
         }
