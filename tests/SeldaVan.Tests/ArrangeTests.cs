@@ -7,6 +7,7 @@ using Avalonia.Input;
 using Avalonia.VisualTree;
 using SeldaVan.App.ViewModels;
 using SeldaVan.App.Views;
+using SeldaVan.Core.Enums;
 using SeldaVan.Core.Services;
 using SixLabors.ImageSharp;
 using SixLabors.ImageSharp.PixelFormats;
@@ -227,7 +228,7 @@ public class ArrangeTests
     {
         var vm = await LoadCards(60, 84, "Noise");   // 24 DPI on a 63×88 mm card
         vm.Dpi = 100;
-        vm.ExportMode = SeldaVan.Core.Enums.ExportMode.PngPages;
+        vm.ExportMode = ExportMode.PngPages;
         async Task<byte[]> Export(bool upscale)
         {
             vm.AutoUpscaleOnExport = upscale;

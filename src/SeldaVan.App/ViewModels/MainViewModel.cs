@@ -873,11 +873,9 @@ public partial class MainViewModel : ObservableObject
         }
         finally
         {
-            // no export, cancelled or failed ones included, may leave its upscaler or the cards it
-            // upscaled in the renderer the preview shares
+            // a cancelled or failed export must not leave its upscaler, nor the cards it upscaled,
+            // in the renderer the preview shares
             (_renderer as SheetRenderer)?.SetAutoUpscaler(null, 63.0, 88.0, 600);
-            if (AutoUpscaleOnExport)
-                _renderer.ClearCache();
             IsProcessing = false;
             BusyMessage = null;
         }

@@ -29,6 +29,8 @@ public class SheetRenderer : ISheetRenderer
 
     public void SetAutoUpscaler(ImageUpscaler upscaler, double cardWidthMM = 63, double cardHeightMM = 88, int targetDpi = 600)
     {
+        // cards cached under another upscaler were sized by it: drop them, as a colour change does
+        if (upscaler != _autoUpscaler) ClearCache();
         _autoUpscaler = upscaler;
         _autoUpscaleCardWidthMM = cardWidthMM;
         _autoUpscaleCardHeightMM = cardHeightMM;
